@@ -1,0 +1,115 @@
+using System;
+using System.IO;
+
+namespace Utility
+{
+	internal sealed class FileUtil
+	{
+        internal static void CreateFileStream(string sPathname, bool bAppend, bool bAutoFlush, out FileStream oFileStream, out StreamWriter oStreamWriter)
+        {
+            oFileStream = null;
+            oStreamWriter = null;
+
+            if (sPathname == null)
+                return;
+
+            if (bAppend)
+            {
+                oFileStream = new FileStream(sPathname, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read);
+                oFileStream.Seek(0, SeekOrigin.End);
+            }
+            else
+            {
+                oFileStream = new FileStream(sPathname, FileMode.Create, FileAccess.Write, FileShare.Read);
+            }
+
+            oStreamWriter = new StreamWriter(oFileStream);
+            oStreamWriter.AutoFlush = bAutoFlush;
+        }
+
+        internal static void CreateReadStream(string sPathname, out FileStream oFileStream, out StreamReader oStreamReader)
+        {
+            oFileStream = null;
+            oStreamReader = null;
+
+            if (sPathname == null)
+                return;
+
+            oFileStream = new FileStream(sPathname, FileMode.Open, FileAccess.Read, FileShare.Read);
+            oStreamReader = new StreamReader(oFileStream);
+        }
+
+        internal static void CreateBinaryStream(string sPathname, bool bAppend, out FileStream oFileStream, out BinaryWriter oBinaryWriter)
+        {
+            oFileStream = null;
+            oBinaryWriter = null;
+
+            if (sPathname == null)
+                return;
+
+            if (bAppend)
+            {
+                oFileStream = new FileStream(sPathname, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+                oFileStream.Seek(0, SeekOrigin.End);
+            }
+            else
+            {
+                oFileStream = new FileStream(sPathname, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
+            }
+
+            oBinaryWriter = new BinaryWriter(oFileStream);
+        }
+
+        internal static void StringToFile(string sPathname, string sBuffer)
+        {
+            FileStream oFileStream;
+            StreamWriter oStreamWriter;
+
+            FileUtil.CreateFileStream(sPathname, false, true, out oFileStream, out oStreamWriter);
+
+            oStreamWriter.Write(sBuffer);
+
+            oStreamWriter.Close();
+            oFileStream.Close();
+        }
+
+        internal static string FileToString(string sPathname)
+        {
+            FileStream oFileStream;
+            StreamReader oStreamReader;
+
+            FileUtil.CreateReadStream(sPathname, out oFileStream, out oStreamReader);
+
+            return oStreamReader.ReadToEnd();
+        }
+
+
+        internal static string GetTempFilename(string sPrefix, string sDirectory, string sExtension)
+        {
+            Random oRandom = new Random();
+
+            return GetTempFilename(sPrefix, sDirectory, sExtension, oRandom);
+        }
+
+        internal static string GetTempFilename(string sPrefix, string sDirectory, string sExtension, Random oRandomObject)
+        {
+            string sFileName;
+            DateTime oDateTime = DateTime.Now;
+
+            if (oRandomObject == null)
+            {
+                oRandomObject = new Random();
+            }
+
+            string sUnique = string.Format("{0}{1}{2}", oDateTime.Hour, oDateTime.Minute, oDateTime.Millisecond);
+
+            // keep away from existing files and collisions
+            do
+            {
+                sFileName = string.Format("{0}\\{1}{2}{3}.{4}", sDirectory, sPrefix, sUnique, oRandomObject.Next().ToString(), sExtension);
+            } while (File.Exists(sFileName));
+
+            return sFileName;
+        }
+    }
+}
