@@ -153,13 +153,13 @@ namespace MailCore {
 			// verify server
 			if (sServer == null) {
 				m_oUtil.CaptureError("Server name is required. It cannot be blank.");
-				return ReturnCodes.BAD_SERVER;
+				return ReturnCodes.FAILURE_SMTP_INITIALIZE;
 			}
 			
 			// verify port
 			if (m_nPort <= 0) {
 				m_oUtil.CaptureError("Port number cannot be <= 0.  Value=" + m_nPort);
-				return ReturnCodes.BAD_SERVER;
+				return ReturnCodes.FAILURE_SMTP_INITIALIZE;
 			}
 			
 			// Connect to the SMTP server
@@ -170,7 +170,7 @@ namespace MailCore {
 				m_oSmtpServ = new TcpClient(sServer, m_nPort );
 			} catch (Exception e) {
 				m_oUtil.CaptureException(e);
-				return ReturnCodes.BAD_SERVER;
+				return ReturnCodes.FAILURE_SMTP_INITIALIZE;
 			}
 
 			// initialize network stream from mail server
@@ -178,7 +178,7 @@ namespace MailCore {
 				m_oNetStream = m_oSmtpServ.GetStream();
 			} catch (Exception e) {
 				m_oUtil.CaptureException(e);
-				return ReturnCodes.BAD_SERVER;
+				return ReturnCodes.FAILURE_SMTP_INITIALIZE;
 			}
 			
 			// initialize reader from stream
@@ -186,9 +186,9 @@ namespace MailCore {
 				m_oReadStream = new StreamReader(m_oNetStream);
 			} catch (Exception e) {
 				m_oUtil.CaptureException(e);
-				return ReturnCodes.BAD_SERVER;
+				return ReturnCodes.FAILURE_SMTP_INITIALIZE;
 			}
-			return ReturnCodes.SMTP_OK;
+			return ReturnCodes.SUCCESS;
 		}
 
 		/// <summary>
@@ -201,19 +201,19 @@ namespace MailCore {
 			
 			// issue the command
 			oResult = SendRequest("QUIT");
-			if (oResult != ReturnCodes.SMTP_OK)
+			if (oResult != ReturnCodes.SUCCESS)
 				return oResult;
 			
 			// get the response
 			oResult = GetResponse();
-			if (oResult != ReturnCodes.SMTP_OK)
+			if (oResult != ReturnCodes.SUCCESS)
 				return oResult;
 			
 			m_bConnected = false;
 			// The socket is closed only after QUIT gets a reply. If sending or reading fails, the
 			// method returns early and the connection stays open.
 			CloseSocket();
-			return ReturnCodes.SMTP_OK;
+			return ReturnCodes.SUCCESS;
 		}
 
 		/// <summary>
@@ -235,7 +235,7 @@ namespace MailCore {
 				} catch (Exception e) {
 					m_oUtil.CaptureError("Unable to write to the log file");
 					m_oUtil.CaptureException(e);
-					return ReturnCodes.FILE_IO_ERROR;
+					return ReturnCodes.FAILURE_GENERAL;
 				}
 			}
 			// Smtp clients MUST terminate a command with a Newline. The SMTP client should not return a \n alone.
@@ -249,10 +249,10 @@ namespace MailCore {
 				m_oNetStream.Write(bytBuffer, 0, bytBuffer.Length);
 			} catch (Exception e) {
 				m_oUtil.CaptureException(e);
-				return ReturnCodes.COMMUNICATION_ERROR;
+				return ReturnCodes.FAILURE_SOCKET_ERROR;
 			}
 
-			return ReturnCodes.SMTP_OK;
+			return ReturnCodes.SUCCESS;
 		}
 
 		/// <summary>
@@ -264,7 +264,7 @@ namespace MailCore {
 			string sLogMessage;
 			
 			if (m_oResponseList == null) {
-				return ReturnCodes.FILE_IO_ERROR;
+				return ReturnCodes.FAILURE_GENERAL;
 			}
 		
 			// The list is cleared on each call, so after the call it holds only the lines of the
@@ -288,14 +288,14 @@ namespace MailCore {
 						i++;
 						
 						if (i == 400) {		// Response reading timeout after about 10 secs
-							return ReturnCodes.COMMUNICATION_ERROR;
+							return ReturnCodes.FAILURE_SOCKET_ERROR;
 						}
 					} while(m_sResponse==null);
 
 					m_oResponseList.Add(m_sResponse);
 				} catch (Exception e) {
 					m_oUtil.CaptureException(e);
-					return ReturnCodes.COMMUNICATION_ERROR;
+					return ReturnCodes.FAILURE_SOCKET_ERROR;
 				}
 
 				// Log response to file
@@ -306,7 +306,7 @@ namespace MailCore {
 					} catch (Exception e) {
 						m_oUtil.CaptureError("Unable to write to log file");
 						m_oUtil.CaptureException(e);
-						return ReturnCodes.FILE_IO_ERROR;
+						return ReturnCodes.FAILURE_GENERAL;
 					}
 				}
 			
@@ -328,7 +328,7 @@ namespace MailCore {
 			// When sent to Smtp, EHLO returns a multiline response. However, the final line does not begin with 
 			// a hyphen (-) as the other lines do.
 
-			return ReturnCodes.SMTP_OK;
+			return ReturnCodes.SUCCESS;
 		}
 
 		/// <summary>
@@ -353,7 +353,7 @@ namespace MailCore {
 					m_oResponseList.Add(m_sResponse);
 				} catch (Exception e) {
 					m_oUtil.CaptureException(e);
-					return ReturnCodes.COMMUNICATION_ERROR;
+					return ReturnCodes.FAILURE_SOCKET_ERROR;
 				}
 
 				// Log response to file
@@ -365,13 +365,13 @@ namespace MailCore {
 					} catch (Exception e) {
 						m_oUtil.CaptureError("Unable to write to log file");
 						m_oUtil.CaptureException(e);
-						return ReturnCodes.FILE_IO_ERROR;
+						return ReturnCodes.FAILURE_GENERAL;
 					}
 				}
 				
 			}while(m_sResponse!=".");
 			
-			return ReturnCodes.SMTP_OK;
+			return ReturnCodes.SUCCESS;
 		}
 
 		/// <summary>
@@ -404,7 +404,7 @@ namespace MailCore {
 		/// <param name="sText">Text to wrap</param>
 		/// <param name="nWrapPos">Number of characters per line (1-998)</param>
 		public static string WrapText (string sText, uint nWrapPos) {
-			return WrapText(sText, nWrapPos, EncodingTypes.SevenBit);
+			return WrapText(sText, nWrapPos, EncodingTypes._7BIT);
 		}
 
 		/// <summary>
@@ -430,7 +430,7 @@ namespace MailCore {
 			int nEQ_Pos;
 			int nWrapLimit = -1;
 			
-			if (oEncoding == EncodingTypes.QuotedPrintable) {
+			if (oEncoding == EncodingTypes.QUOTED_PRINTABLE) {
 				sText = sText.Replace("=", "=3D");
 				sText = sText.Replace("\t", "");
 			}
@@ -442,7 +442,7 @@ namespace MailCore {
 				while (nLoop < sText.Length - nWrapPos) {	
 					sNewText = sText.Substring(nLoop, (int)nWrapPos);
 					
-					if (oEncoding == EncodingTypes.QuotedPrintable) {
+					if (oEncoding == EncodingTypes.QUOTED_PRINTABLE) {
 						// A window must not end partway through a "=3D" escape. If '=' appears in
 						// the last two positions, the window is cut just before it, so "=3D"
 						// always starts the next line.
@@ -476,7 +476,7 @@ namespace MailCore {
 						// Make sure to escape leading single periods for SMTP transmision
 						oTextBuilder.Append(FixLeadingPeriod(sNewText.Substring(0, nPosition)));
 				
-						if (oEncoding == EncodingTypes.QuotedPrintable) {
+						if (oEncoding == EncodingTypes.QUOTED_PRINTABLE) {
 							oTextBuilder.Append("=20");
 						}
 				
@@ -496,7 +496,7 @@ namespace MailCore {
 						// Make sure to escape leading single periods for SMTP transmision
 						oTextBuilder.Append(FixLeadingPeriod(sNewText.Substring(0, nPosition)));
 						
-						if (oEncoding != EncodingTypes.QuotedPrintable) {
+						if (oEncoding != EncodingTypes.QUOTED_PRINTABLE) {
 							oTextBuilder.Append("\r\n");
 						} else {
 							oTextBuilder.Append("=\r\n");
@@ -510,7 +510,7 @@ namespace MailCore {
 						// Make sure to escape leading single periods for SMTP transmision
 						oTextBuilder.Append(FixLeadingPeriod(sNewText.Substring(0, nPosition)));
 						
-						if (oEncoding != EncodingTypes.QuotedPrintable) {
+						if (oEncoding != EncodingTypes.QUOTED_PRINTABLE) {
 							oTextBuilder.Append("\r\n");
 						} else {
 							oTextBuilder.Append("=20\r\n");

@@ -38,16 +38,16 @@ namespace MailCore {
 
 			oResult = SendRequest(sFromAddress);
 			
-			if (oResult != ReturnCodes.SMTP_OK) {
-				return ReturnCodes.MESSAGE_ADDRESSING_FAILED;
+			if (oResult != ReturnCodes.SUCCESS) {
+				return ReturnCodes.FAILURE_PREPARE;
 			}
 			
 			oResult = GetResponse();
 
-			if (oResult != ReturnCodes.SMTP_OK || m_nSmtpResponseCode != 250) {
+			if (oResult != ReturnCodes.SUCCESS || m_nSmtpResponseCode != 250) {
 				sTempMessage = String.Format("Message addressing for {0} failed", sFromAddress);
 				m_oUtil.CaptureError(sTempMessage);
-				return ReturnCodes.MESSAGE_ADDRESSING_FAILED;
+				return ReturnCodes.FAILURE_PREPARE;
 			}
 			
 			return oResult;
@@ -70,13 +70,13 @@ namespace MailCore {
 
 			oResult = SendRequest(sRecipient);
 
-			if (oResult != ReturnCodes.SMTP_OK) {
+			if (oResult != ReturnCodes.SUCCESS) {
 				return oResult;
 			}
 				
 			oResult = GetResponse();
 
-			if (oResult != ReturnCodes.SMTP_OK) {
+			if (oResult != ReturnCodes.SUCCESS) {
 				return oResult;
 			}
 				
@@ -88,7 +88,7 @@ namespace MailCore {
 				m_oUtil.WriteToLogFile(String.Format("Added({0}): {1}", ++EmailCountGood, sEmail));
 			}
 			
-			return ReturnCodes.SMTP_OK;
+			return ReturnCodes.SUCCESS;
 		}
 
 		/// <summary>
@@ -98,7 +98,7 @@ namespace MailCore {
 		public ReturnCodes SendMessage(StreamReader oStreamReader) {
 			string sMessage;					// temp string to store messages for error reporting
 			StringBuilder oTestMessage = new StringBuilder();
-			ReturnCodes oResult = ReturnCodes.SMTP_OK;
+			ReturnCodes oResult = ReturnCodes.SUCCESS;
 			
 			m_oUtil.WriteToLogFile("Sending the message");
 			
@@ -108,15 +108,15 @@ namespace MailCore {
 			// In test mode no DATA command is sent. The body is only gathered in memory and the
 			// transaction is reset at the end.
 			if (!TestMode) {
-				if (SendRequest("DATA") != ReturnCodes.SMTP_OK) {
+				if (SendRequest("DATA") != ReturnCodes.SUCCESS) {
 					sMessage = String.Format("Failed to send DATA command (SendRequest)");
 					m_oUtil.CaptureError(sMessage);
-					return ReturnCodes.MESSAGE_SEND_FAILED;
+					return ReturnCodes.FAILURE_SEND_MESSAGE;
 				}
 				
 				oResult = GetResponse();
 				
-				if (oResult != ReturnCodes.SMTP_OK || m_nSmtpResponseCode != 354) {
+				if (oResult != ReturnCodes.SUCCESS || m_nSmtpResponseCode != 354) {
 					sMessage = String.Format("Failed to send DATA command (GetResponse)");
 					m_oUtil.CaptureError(sMessage);
 					return oResult;
@@ -139,10 +139,10 @@ namespace MailCore {
 				
 				if (!TestMode) {
 					// Send the message body to the mail server
-					if (SendRequest(sMessage) != ReturnCodes.SMTP_OK) {
+					if (SendRequest(sMessage) != ReturnCodes.SUCCESS) {
 						sMessage = String.Format("Failed to send message body (SendRequest)");
 						m_oUtil.CaptureError(sMessage);
-						return ReturnCodes.MESSAGE_SEND_FAILED;
+						return ReturnCodes.FAILURE_SEND_MESSAGE;
 					}
 				} else {
 					oTestMessage.Append(sMessage);
@@ -153,7 +153,7 @@ namespace MailCore {
 				// send the end of data marker to the server  "<CRLF>.<CRLF>"
 				oResult = SendRequest("\r\n.");
 				
-				if (oResult != ReturnCodes.SMTP_OK) {
+				if (oResult != ReturnCodes.SUCCESS) {
 					sMessage = String.Format("Failed to send End of DATA command (SendRequest)");
 					m_oUtil.CaptureError(sMessage);
 					return oResult;
@@ -161,7 +161,7 @@ namespace MailCore {
 				
 				oResult = GetResponse();
 				
-				if (oResult != ReturnCodes.SMTP_OK) {
+				if (oResult != ReturnCodes.SUCCESS) {
 					sMessage = String.Format("Failed to send End of DATA command (GetResponse)");
 					m_oUtil.CaptureError(sMessage);
 					return oResult;
@@ -178,11 +178,11 @@ namespace MailCore {
 				m_oUtil.WriteToLogFile("Send Test successful");
 				oResult = Reset();
 				
-				if (oResult != ReturnCodes.SMTP_OK) {
+				if (oResult != ReturnCodes.SUCCESS) {
 					return oResult;
 				}
 			}
-			return ReturnCodes.SMTP_OK;
+			return ReturnCodes.SUCCESS;
 		}
 	}
 }

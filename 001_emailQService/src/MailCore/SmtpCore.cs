@@ -88,10 +88,10 @@ namespace MailCore {
 
 			if (m_sServer == "" || m_sServer == null) {
 				m_oUtil.CaptureError("Server Address is blank");
-				return ReturnCodes.NO_SERVER_ADDR;
+				return ReturnCodes.FAILURE_NEEDS_SERVER_ADDRESS;
 			}
 			
-			oResult = ReturnCodes.SMTP_OK;
+			oResult = ReturnCodes.SUCCESS;
 			// A comma-separated list is tried in order. Spaces around the names are not trimmed,
 			// so they become part of the host name given to Initialize.
 			sServers = m_sServer.Split(',');	// can list multiple servers
@@ -102,7 +102,7 @@ namespace MailCore {
 				// retry number of retries desired or until successful
 				for(i = 0; i <= ConnectionRetries; i++) {
 					oResult = Initialize(oneServer);
-					if (oResult != ReturnCodes.SMTP_OK) {
+					if (oResult != ReturnCodes.SUCCESS) {
 						if (sServers.GetLength(0) > 1) {	// if multiple servers
 							sMessage = String.Format("Warning: The mail server {0} could not be reached.\r\nCheck the following:" +
 								"\r\n1. The mail server exists and is active and running." + 
@@ -127,7 +127,7 @@ namespace MailCore {
 					m_oUtil.WriteToLogFile(sMessage);
 
 					// send EHLO request
-					if (SendRequest("EHLO " + oneServer) == ReturnCodes.SMTP_OK) {
+					if (SendRequest("EHLO " + oneServer) == ReturnCodes.SUCCESS) {
 						oResult = GetResponse();
 
 						if (m_nSmtpResponseCode == 421) {  // busy
@@ -136,16 +136,16 @@ namespace MailCore {
 							// Handle non-compliant extended SMTP server!
 							if (m_nSmtpResponseCode == 500) {
 								oResult = SendRequest("HELO " + oneServer);
-								if (oResult == ReturnCodes.SMTP_OK) {
+								if (oResult == ReturnCodes.SUCCESS) {
 									oResult = GetResponse();
 									if (m_nSmtpResponseCode == 421) {  // busy
 										m_oUtil.WriteToLogFile("Warning: Server busy and not accepting log in requests.");
-									} else if (oResult == ReturnCodes.SMTP_OK) {
+									} else if (oResult == ReturnCodes.SUCCESS) {
 										m_bConnected = true;
 										break;
 									}
 								}
-							} else if (oResult == ReturnCodes.SMTP_OK) {
+							} else if (oResult == ReturnCodes.SUCCESS) {
 								m_bIsExtendedSmtp = true;
 								m_bConnected = true;
 								break;
@@ -178,7 +178,7 @@ namespace MailCore {
 			if (!m_bConnected) {
 				m_oUtil.CaptureError("Connection failed");
       			CloseSocket();
-				return ReturnCodes.NOT_CONNECTED;
+				return ReturnCodes.FAILURE_CONNECT;
 			}
 			m_oUtil.WriteToLogFile("Connected");
 
@@ -186,12 +186,12 @@ namespace MailCore {
 			// connection still open and m_bConnected true.
 			if (m_sAuthLogin != null) {
 				m_oUtil.WriteToLogFile("Authenticating");
-				if (Authenticate() != ReturnCodes.SMTP_OK)
-					return ReturnCodes.AUTHENTICATION_FAILED;
+				if (Authenticate() != ReturnCodes.SUCCESS)
+					return ReturnCodes.FAILURE_AUTHENTICATE;
 				m_oUtil.WriteToLogFile("Authentication Succeeded.");
 			}
 			
-			return ReturnCodes.SMTP_OK;
+			return ReturnCodes.SUCCESS;
 		}
 
 		/// <summary>
@@ -200,25 +200,25 @@ namespace MailCore {
 		/// <returns>Returns an error code</returns>
 		public ReturnCodes Reset() {
 			string sTempMessage = null;
-			ReturnCodes oResult = ReturnCodes.SMTP_OK;
+			ReturnCodes oResult = ReturnCodes.SUCCESS;
 			
-			if (SendRequest("RSET") != ReturnCodes.SMTP_OK) {
+			if (SendRequest("RSET") != ReturnCodes.SUCCESS) {
 				sTempMessage = String.Format("Failed to send RSET command (SendRequest)");
 				m_oUtil.CaptureError(sTempMessage);
-				return ReturnCodes.MESSAGE_SEND_FAILED;
+				return ReturnCodes.FAILURE_SEND_MESSAGE;
 			}
 			
 			oResult = GetResponse();
 
 			// On a reply code other than 250, oResult may still be SMTP_OK, so the caller can see
 			// success even though the error was captured.
-			if (oResult != ReturnCodes.SMTP_OK || m_nSmtpResponseCode != 250) {
+			if (oResult != ReturnCodes.SUCCESS || m_nSmtpResponseCode != 250) {
 				sTempMessage = String.Format("Failed to send RSET command (GetResponse)");
 				m_oUtil.CaptureError(sTempMessage);
 				return oResult;
 			}
 				
-			return ReturnCodes.SMTP_OK;
+			return ReturnCodes.SUCCESS;
 		}
 		
 		/// <summary>
@@ -310,24 +310,24 @@ namespace MailCore {
 			ReturnCodes oResult;
 			bool bLogMessages;
 
-			if (SendRequest("AUTH LOGIN") != ReturnCodes.SMTP_OK) {
-				return ReturnCodes.AUTHENTICATION_FAILED;
+			if (SendRequest("AUTH LOGIN") != ReturnCodes.SUCCESS) {
+				return ReturnCodes.FAILURE_AUTHENTICATE;
 			}
 
 			// AUTH LOGIN expects 334 after the command and after the user name, and 235 after the
 			// password.
-			if (GetResponse() != ReturnCodes.SMTP_OK || m_nSmtpResponseCode != 334) {
+			if (GetResponse() != ReturnCodes.SUCCESS || m_nSmtpResponseCode != 334) {
 				m_oUtil.CaptureError("Authentication Failed: Plain Text authentication not supported");
-				return ReturnCodes.AUTHENTICATION_FAILED;
+				return ReturnCodes.FAILURE_AUTHENTICATE;
 			}
 
-			if (SendRequest(Utility.Base64.ToBase64(m_sAuthLogin)) != ReturnCodes.SMTP_OK) {
-				return ReturnCodes.AUTHENTICATION_FAILED;
+			if (SendRequest(Utility.Base64.ToBase64(m_sAuthLogin)) != ReturnCodes.SUCCESS) {
+				return ReturnCodes.FAILURE_AUTHENTICATE;
 			}
 			
-			if (GetResponse() != ReturnCodes.SMTP_OK || m_nSmtpResponseCode != 334) {
+			if (GetResponse() != ReturnCodes.SUCCESS || m_nSmtpResponseCode != 334) {
 				m_oUtil.CaptureError("Authentication Failed: Login incorrect");
-				return ReturnCodes.AUTHENTICATION_FAILED;
+				return ReturnCodes.FAILURE_AUTHENTICATE;
 			}
 			
 			// A null or empty password sends an empty line as the password reply.
@@ -336,7 +336,7 @@ namespace MailCore {
 					sEncodedPassword = Utility.Base64.ToBase64(m_sAuthPassword);
 				} catch (Exception e) {
 					m_oUtil.CaptureException(e);
-					return ReturnCodes.AUTHENTICATION_FAILED;
+					return ReturnCodes.FAILURE_AUTHENTICATE;
 				}
 			}
 			
@@ -346,16 +346,16 @@ namespace MailCore {
 			oResult = SendRequest(sEncodedPassword);
 			m_bLogMailServerMessages = bLogMessages;
 
-			if (oResult != ReturnCodes.SMTP_OK) {
-				return ReturnCodes.AUTHENTICATION_FAILED;
+			if (oResult != ReturnCodes.SUCCESS) {
+				return ReturnCodes.FAILURE_AUTHENTICATE;
 			}
 			
-			if (GetResponse() != ReturnCodes.SMTP_OK || m_nSmtpResponseCode != 235) {
+			if (GetResponse() != ReturnCodes.SUCCESS || m_nSmtpResponseCode != 235) {
 				m_oUtil.CaptureError("Authentication Failed: Password and/or login incorrect");
-				return ReturnCodes.AUTHENTICATION_FAILED;
+				return ReturnCodes.FAILURE_AUTHENTICATE;
 			}
 			
-			return ReturnCodes.SMTP_OK;
+			return ReturnCodes.SUCCESS;
 		}
 	} // class
 } // namespace

@@ -38,6 +38,7 @@ namespace emailQService
 		private int m_nMaxThreads = 0;
 
 		private System.Timers.Timer m_oTimer;
+		private FileSystemWatcher m_oFileSystemWatcher;
 		private Utility.Util m_oUtil;
 
 		private System.Collections.Queue m_oFileQueue;
@@ -209,6 +210,11 @@ namespace emailQService
 			m_oFileQueue = new Queue(m_nMaxThreads);
 			m_uLogLineNumber = 1;
 
+			// Watch the queue for new files between scans
+			m_oFileSystemWatcher = new FileSystemWatcher(QueueDirectory, "*.eml");
+			m_oFileSystemWatcher.Created += new FileSystemEventHandler(this.FileSystemWatcherHandler);
+			m_oFileSystemWatcher.EnableRaisingEvents = true;
+
 			// Do an initial queue clean up
 			CleanupDirectory(QueueDirectory);
 
@@ -226,6 +232,9 @@ namespace emailQService
 			{
 				m_oTimer.Enabled = false;
 				m_oTimer.Close();
+
+				m_oFileSystemWatcher.EnableRaisingEvents = false;
+				m_oFileSystemWatcher.Dispose();
 
 				m_bServiceIsRunning = false;
 

@@ -417,7 +417,7 @@ namespace emailQService
             else
                 GetFileLine(oStreamReader);
 
-            if (oMailCore.Connect() != SmtpDotNet.ReturnCodes.Success)
+            if (oMailCore.Connect() != SmtpDotNet.ReturnCodes.SUCCESS)
             {
                 oMailCore.Reset();
                 oMailCore.Disconnect();
@@ -425,7 +425,7 @@ namespace emailQService
                 return false;
             }
 
-            if (oMailCore.AddressMessageFrom(ParseLineValue(GetFileLine(oStreamReader), "X-Sender")) != SmtpDotNet.ReturnCodes.Success)
+            if (oMailCore.AddressMessageFrom(ParseLineValue(GetFileLine(oStreamReader), "X-Sender")) != SmtpDotNet.ReturnCodes.SUCCESS)
             {
                 oMailCore.Reset();
                 oMailCore.Disconnect();
@@ -449,14 +449,14 @@ namespace emailQService
                 oUtil.SaveInMemoryLog(sInMemLogFileName);
                 return false;
             }
-            if (oMailCore.SendMessage(oStreamReader) != SmtpDotNet.ReturnCodes.Success)
+            if (oMailCore.SendMessage(oStreamReader) != SmtpDotNet.ReturnCodes.SUCCESS)
             {
                 oMailCore.Reset();
                 oMailCore.Disconnect();
                 oUtil.SaveInMemoryLog(sInMemLogFileName);
                 return false;
             }
-            if (oMailCore.Disconnect() != SmtpDotNet.ReturnCodes.Success)
+            if (oMailCore.Disconnect() != SmtpDotNet.ReturnCodes.SUCCESS)
             {
                 oUtil.SaveInMemoryLog(sInMemLogFileName);
                 return false;
