@@ -126,6 +126,7 @@ namespace emailQTests
 				RunEngine(oEngine =>
 				{
 					DateTime dtDue = DateTime.Now.AddSeconds(5);
+					dtDue = dtDue.AddTicks(-(dtDue.Ticks % TimeSpan.TicksPerSecond));
 					string sFile = TestSupport.WriteQueueFile(sQueue, "later.eml", TestSupport.Headers("localhost", dtDue.ToString("yyyy-MM-dd HH:mm:ss")), "one@example.com");
 					Thread.Sleep(3000);
 					Assert.True(File.Exists(sFile));
