@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using emailQService;
 using Microsoft.Win32;
 using Xunit;
 
@@ -176,6 +177,23 @@ namespace emailQTests
 		{
 			return "X-DateTime: " + sDateTime + "\r\n" + (sServerAddress == null ? "" : "X-ServerAddress: " + sServerAddress + "\r\n")
 				+ "X-SendToPickupDirectory: False\r\nX-AuthLogin: \r\nX-AuthPassword: \r\nX-Sender: sender@example.com\r\n";
+		}
+
+		/// <summary>
+		/// Starts an engine as the service and the manager do, runs oBody with it, then disposes it.
+		/// </summary>
+		public static void RunEngine(Action<emailQEngine> oBody)
+		{
+			emailQEngine oEngine = new emailQEngine();
+			Assert.True(oEngine.Init());
+			try
+			{
+				oBody(oEngine);
+			}
+			finally
+			{
+				oEngine.Dispose();
+			}
 		}
 
 		/// <summary>

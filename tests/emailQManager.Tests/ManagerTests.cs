@@ -205,19 +205,13 @@ namespace emailQTests
 		{
 			string sQueue = TestSupport.NewQueue("DirectoryScanFrequency", "1");
 
-			emailQService.emailQEngine oEngine = new emailQService.emailQEngine();
-			Assert.True(oEngine.Init());
-			try
+			TestSupport.RunEngine(oEngine =>
 			{
 				TestSupport.WriteQueueFile(sQueue, "unreachable.eml", TestSupport.Headers("127.0.0.2"), "one@example.com");
 				string sUndeliverable = Path.Combine(sQueue, "Undeliverable");
 				Assert.True(TestSupport.WaitFor(() => File.Exists(Path.Combine(sUndeliverable, "unreachable.eml")), 60));
 				Assert.True(File.Exists(Path.Combine(sUndeliverable, "unreachablelog.txt")));
-			}
-			finally
-			{
-				oEngine.Dispose();
-			}
+			});
 		}
 	}
 }

@@ -13,20 +13,6 @@ namespace emailQTests
 	{
 		private const string m_sUnreachableServer = "127.0.0.2";	// loopback, where no peer listens
 
-		private static void RunEngine(Action<emailQEngine> oBody)
-		{
-			emailQEngine oEngine = new emailQEngine();
-			Assert.True(oEngine.Init());
-			try
-			{
-				oBody(oEngine);
-			}
-			finally
-			{
-				oEngine.Dispose();
-			}
-		}
-
 		private static string In(string sQueueDirectory, string sFolder, string sFile)
 		{
 			return Path.Combine(Path.Combine(sQueueDirectory, sFolder), Path.GetFileName(sFile));
@@ -67,7 +53,7 @@ namespace emailQTests
 			string sHeaders = TestSupport.Headers("localhost").Replace("X-AuthLogin: \r\nX-AuthPassword: ", "X-AuthLogin: mailuser\r\nX-AuthPassword: {0}");
 
 			using (SmtpPeer oPeer = new SmtpPeer() { Password = "secret" })
-				RunEngine(oEngine =>
+				TestSupport.RunEngine(oEngine =>
 				{
 					string sGood = TestSupport.WriteQueueFile(sQueue, "good.eml", string.Format(sHeaders, "secret"), "one@example.com");
 					Assert.True(TestSupport.WaitFor(() => File.Exists(In(sQueue, "Sent", sGood)), 15));
@@ -86,7 +72,7 @@ namespace emailQTests
 			string sQueue = TestSupport.NewQueue("DirectoryScanFrequency", "1");
 
 			using (SmtpPeer oPeer = new SmtpPeer() { RefuseRecipients = true })
-				RunEngine(oEngine =>
+				TestSupport.RunEngine(oEngine =>
 				{
 					string sUnreachable = TestSupport.WriteQueueFile(sQueue, "unreachable.eml", TestSupport.Headers(m_sUnreachableServer), "one@example.com");
 					string sRefused = TestSupport.WriteQueueFile(sQueue, "refused.eml", TestSupport.Headers("localhost"), "one@example.com", "two@example.com");
@@ -109,7 +95,7 @@ namespace emailQTests
 			Directory.CreateDirectory(sPickup);
 			string sHeaders = TestSupport.Headers("localhost").Replace("X-SendToPickupDirectory: False\r\n", "X-SendToPickupDirectory: True\r\nX-PickupDirectory: " + sPickup + "\r\n");
 
-			RunEngine(oEngine =>
+			TestSupport.RunEngine(oEngine =>
 			{
 				string sFile = TestSupport.WriteQueueFile(sQueue, "pickup.eml", sHeaders, "one@example.com");
 				Assert.True(TestSupport.WaitFor(() => File.Exists(In(sQueue, "Sent", sFile)), 15));
@@ -123,7 +109,7 @@ namespace emailQTests
 			string sQueue = TestSupport.NewQueue("DirectoryScanFrequency", "1");
 
 			using (SmtpPeer oPeer = new SmtpPeer())
-				RunEngine(oEngine =>
+				TestSupport.RunEngine(oEngine =>
 				{
 					DateTime dtDue = DateTime.Now.AddSeconds(5);
 					dtDue = dtDue.AddTicks(-(dtDue.Ticks % TimeSpan.TicksPerSecond));
@@ -143,7 +129,7 @@ namespace emailQTests
 			string sQueue = TestSupport.NewQueue("DirectoryScanFrequency", "1", "DeleteAfterSend", "True");
 
 			using (SmtpPeer oPeer = new SmtpPeer())
-				RunEngine(oEngine =>
+				TestSupport.RunEngine(oEngine =>
 				{
 					string sFile = TestSupport.WriteQueueFile(sQueue, "delete.eml", TestSupport.Headers("localhost"), "one@example.com");
 					Assert.True(TestSupport.WaitFor(() => !File.Exists(sFile) && oPeer.Saw("QUIT"), 15));
@@ -157,7 +143,7 @@ namespace emailQTests
 			string sQueue = TestSupport.NewQueue("DirectoryScanFrequency", "1");
 
 			using (SmtpPeer oPeer = new SmtpPeer())
-				RunEngine(oEngine =>
+				TestSupport.RunEngine(oEngine =>
 				{
 					string sFile = TestSupport.WriteQueueFile(sQueue, "list.eml", TestSupport.Headers(m_sUnreachableServer + ",localhost"), "one@example.com");
 					Assert.True(TestSupport.WaitFor(() => File.Exists(In(sQueue, "Sent", sFile)), 60));
@@ -171,7 +157,7 @@ namespace emailQTests
 			string sQueue = TestSupport.NewQueue("DirectoryScanFrequency", "1");
 
 			using (SmtpPeer oPeer = new SmtpPeer() { RefuseEhlo = true })
-				RunEngine(oEngine =>
+				TestSupport.RunEngine(oEngine =>
 				{
 					string sFile = TestSupport.WriteQueueFile(sQueue, "helo.eml", TestSupport.Headers("localhost"), "one@example.com");
 					Assert.True(TestSupport.WaitFor(() => File.Exists(In(sQueue, "Sent", sFile)), 15));
@@ -199,7 +185,7 @@ namespace emailQTests
 			try
 			{
 				using (SmtpPeer oPeer = new SmtpPeer())
-					RunEngine(oEngine =>
+					TestSupport.RunEngine(oEngine =>
 					{
 						Assert.True(oEngine.IsRunning);
 						Assert.True(TestSupport.WaitFor(() => !oEngine.IsRunning, 10));
