@@ -16,12 +16,14 @@ namespace emailQTests
 {
 	/// <summary>
 	/// A small SMTP server on 127.0.0.1:25 that records every line it is sent. It can answer EHLO
-	/// with 500, refuse every recipient, and check an AUTH LOGIN password.
+	/// with 500, refuse every recipient, DATA or the message, and check an AUTH LOGIN password.
 	/// </summary>
 	public class SmtpPeer : IDisposable
 	{
 		public bool RefuseEhlo = false;
 		public bool RefuseRecipients = false;
+		public bool RefuseData = false;
+		public bool RefuseMessage = false;
 		public string Password = null;
 
 		private TcpListener m_oListener;
@@ -84,11 +86,13 @@ namespace emailQTests
 						string sPassword = Encoding.ASCII.GetString(Convert.FromBase64String(ReadLine(oReader)));
 						oWriter.WriteLine(sPassword == Password ? "235 authenticated" : "535 authentication failed");
 					}
+					else if (sCommand == "DATA" && RefuseData)
+						oWriter.WriteLine("554 no data accepted");
 					else if (sCommand == "DATA")
 					{
 						oWriter.WriteLine("354 end with <CRLF>.<CRLF>");
 						while ((sLine = ReadLine(oReader)) != null && sLine != ".") { }
-						oWriter.WriteLine("250 queued");
+						oWriter.WriteLine(RefuseMessage ? "554 message rejected" : "250 queued");
 					}
 					else if (sCommand == "QUIT")
 					{
@@ -159,14 +163,14 @@ namespace emailQTests
 
 		/// <summary>
 		/// Writes a queue file: the X- header lines, one X-Receiver line a recipient, the line
-		/// that ends the list, then the message.
+		/// that ends the list, then the message, which has a line of a single dot.
 		/// </summary>
 		public static string WriteQueueFile(string sDirectory, string sName, string sHeaders, params string[] aReceivers)
 		{
 			StringBuilder oBuilder = new StringBuilder(sHeaders);
 			foreach (string sReceiver in aReceivers)
 				oBuilder.Append("X-Receiver: " + sReceiver + "\r\n");
-			oBuilder.Append("X-End:\r\nSubject: queued mail\r\n\r\nHello from the queue\r\n");
+			oBuilder.Append("X-End:\r\nSubject: queued mail\r\n\r\nHello from the queue\r\n.\r\nBye\r\n");
 			string sPath = Path.Combine(sDirectory, sName);
 			File.WriteAllText(sPath + ".tmp", oBuilder.ToString());
 			File.Move(sPath + ".tmp", sPath);
@@ -194,6 +198,52 @@ namespace emailQTests
 			{
 				oEngine.Dispose();
 			}
+		}
+
+		/// <summary>
+		/// Pickup delivery through an engine: the file is copied into X-PickupDirectory and moved to
+		/// Sent, and one whose pickup folder is missing moves to Undeliverable.
+		/// </summary>
+		public static void CheckPickupDelivery()
+		{
+			string sQueue = NewQueue("DirectoryScanFrequency", "1");
+			string sPickup = Path.Combine(sQueue, "pickup");
+			Directory.CreateDirectory(sPickup);
+			string sHeaders = Headers("localhost").Replace("X-SendToPickupDirectory: False\r\n", "X-SendToPickupDirectory: True\r\nX-PickupDirectory: {0}\r\n");
+
+			RunEngine(oEngine =>
+			{
+				WriteQueueFile(sQueue, "pickup.eml", string.Format(sHeaders, sPickup), "one@example.com");
+				Assert.True(WaitFor(() => File.Exists(Path.Combine(sQueue, "Sent", "pickup.eml")), 15));
+				Assert.True(File.Exists(Path.Combine(sPickup, "pickup.eml")));
+
+				WriteQueueFile(sQueue, "nopickup.eml", string.Format(sHeaders, Path.Combine(sQueue, "missing")), "one@example.com");
+				Assert.True(WaitFor(() => File.Exists(Path.Combine(sQueue, "Undeliverable", "nopickup.eml")), 15));
+			});
+		}
+
+		/// <summary>
+		/// A server that refuses DATA, or the message after its final dot, leaves the file
+		/// Undeliverable with the SMTP exchange beside it.
+		/// </summary>
+		public static void CheckRefusedDataAndMessage()
+		{
+			string sQueue = NewQueue("DirectoryScanFrequency", "1");
+			string sUndeliverable = Path.Combine(sQueue, "Undeliverable");
+
+			using (SmtpPeer oPeer = new SmtpPeer() { RefuseData = true })
+				RunEngine(oEngine =>
+				{
+					WriteQueueFile(sQueue, "nodata.eml", Headers("localhost"), "one@example.com");
+					Assert.True(WaitFor(() => File.Exists(Path.Combine(sUndeliverable, "nodata.eml")), 15));
+					Assert.True(File.Exists(Path.Combine(sUndeliverable, "nodatalog.txt")));
+
+					oPeer.RefuseData = false;
+					oPeer.RefuseMessage = true;
+					WriteQueueFile(sQueue, "rejected.eml", Headers("localhost"), "one@example.com");
+					Assert.True(WaitFor(() => File.Exists(Path.Combine(sUndeliverable, "rejected.eml")), 15));
+					Assert.True(oPeer.Saw("Bye"));
+				});
 		}
 
 		/// <summary>

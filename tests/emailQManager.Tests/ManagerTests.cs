@@ -110,6 +110,7 @@ namespace emailQTests
 					string sFile = TestSupport.WriteQueueFile(sQueue, "manager.eml", TestSupport.Headers("localhost"), "one@example.com");
 					Assert.True(oManager.WaitFor(() => File.Exists(Path.Combine(sQueue, "Sent", "manager.eml")), 15));
 					Assert.True(oPeer.Saw("RCPT TO: <one@example.com>"));
+					Assert.True(oPeer.Saw(".."));		// the line of a single dot, dot-stuffed
 
 					// Closing while the engine runs warns, and No keeps the window open.
 					oManager.m_oForm.Close();
@@ -212,6 +213,18 @@ namespace emailQTests
 				Assert.True(TestSupport.WaitFor(() => File.Exists(Path.Combine(sUndeliverable, "unreachable.eml")), 60));
 				Assert.True(File.Exists(Path.Combine(sUndeliverable, "unreachablelog.txt")));
 			});
+		}
+
+		[Fact]
+		public void ManagerPickupDeliveryCopiesTheFileAndMovesItToSent()
+		{
+			TestSupport.CheckPickupDelivery();
+		}
+
+		[Fact]
+		public void ManagerDeliveryOfARefusedDataOrMessageIsUndeliverable()
+		{
+			TestSupport.CheckRefusedDataAndMessage();
 		}
 	}
 }

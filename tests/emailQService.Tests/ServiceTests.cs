@@ -37,6 +37,7 @@ namespace emailQTests
 					Assert.True(oPeer.Saw("RCPT TO: <two@example.com>"));
 					Assert.True(oPeer.Saw("Subject: queued mail"));
 					Assert.True(oPeer.Saw("Hello from the queue"));
+					Assert.True(oPeer.Saw(".."));		// the line of a single dot, dot-stuffed
 				}
 				finally
 				{
@@ -90,17 +91,13 @@ namespace emailQTests
 		[Fact]
 		public void PickupDeliveryCopiesTheFileAndMovesItToSent()
 		{
-			string sQueue = TestSupport.NewQueue("DirectoryScanFrequency", "1");
-			string sPickup = Path.Combine(sQueue, "pickup");
-			Directory.CreateDirectory(sPickup);
-			string sHeaders = TestSupport.Headers("localhost").Replace("X-SendToPickupDirectory: False\r\n", "X-SendToPickupDirectory: True\r\nX-PickupDirectory: " + sPickup + "\r\n");
+			TestSupport.CheckPickupDelivery();
+		}
 
-			TestSupport.RunEngine(oEngine =>
-			{
-				string sFile = TestSupport.WriteQueueFile(sQueue, "pickup.eml", sHeaders, "one@example.com");
-				Assert.True(TestSupport.WaitFor(() => File.Exists(In(sQueue, "Sent", sFile)), 15));
-				Assert.True(File.Exists(Path.Combine(sPickup, "pickup.eml")));
-			});
+		[Fact]
+		public void RefusedDataOrMessageIsUndeliverable()
+		{
+			TestSupport.CheckRefusedDataAndMessage();
 		}
 
 		[Fact]

@@ -73,11 +73,11 @@ namespace MailCore {
 			get {return m_nTimeout; }
 			set {
 				m_nTimeout = value; 
-				// The TcpClient must already exist, so this setter throws a NullReferenceException
-				// if it is used before Initialize has connected or after CloseSocket has cleared
-				// the client.
-				m_oSmtpServ.ReceiveTimeout = m_nTimeout;		// TcpClient's timeout
-				m_oSmtpServ.SendTimeout = m_nTimeout;			// TcpClient's timeout
+				// Without a TcpClient the value is only kept; Initialize applies it to the next one.
+				if (m_oSmtpServ != null) {
+					m_oSmtpServ.ReceiveTimeout = m_nTimeout;		// TcpClient's timeout
+					m_oSmtpServ.SendTimeout = m_nTimeout;			// TcpClient's timeout
+				}
 			}
 		}
 		
@@ -168,6 +168,7 @@ namespace MailCore {
 				// cannot be reached blocks here for as long as the operating system's own connect
 				// timeout lasts.
 				m_oSmtpServ = new TcpClient(sServer, m_nPort );
+				Timeout = m_nTimeout;
 			} catch (Exception e) {
 				m_oUtil.CaptureException(e);
 				return ReturnCodes.FAILURE_SMTP_INITIALIZE;
@@ -201,19 +202,15 @@ namespace MailCore {
 			
 			// issue the command
 			oResult = SendRequest("QUIT");
-			if (oResult != ReturnCodes.SUCCESS)
-				return oResult;
 			
 			// get the response
-			oResult = GetResponse();
-			if (oResult != ReturnCodes.SUCCESS)
-				return oResult;
+			if (oResult == ReturnCodes.SUCCESS)
+				oResult = GetResponse();
 			
 			m_bConnected = false;
-			// The socket is closed only after QUIT gets a reply. If sending or reading fails, the
-			// method returns early and the connection stays open.
+			// The socket is closed whether or not QUIT got a reply.
 			CloseSocket();
-			return ReturnCodes.SUCCESS;
+			return oResult;
 		}
 
 		/// <summary>
@@ -338,17 +335,18 @@ namespace MailCore {
 		/// </summary>
 		/// <returns>Returns an error code</returns>
 		protected ReturnCodes GetResponseRetreive() {
-			// Reads lines until one is exactly "."; a null line is read again at once, with no
-			// pause and no limit.
+			// Reads lines until one is exactly "."; a null line means the server closed the
+			// connection.
 			string sLogMessage;
 			
 			m_oResponseList.Clear();
 			
 			do {
 				try {
-					do {
-						m_sResponse = m_oReadStream.ReadLine();
-					} while (m_sResponse==null);
+					m_sResponse = m_oReadStream.ReadLine();
+					if (m_sResponse == null) {
+						return ReturnCodes.FAILURE_SOCKET_ERROR;
+					}
 
 					m_oResponseList.Add(m_sResponse);
 				} catch (Exception e) {
@@ -463,8 +461,8 @@ namespace MailCore {
 					nEOLx = sNewText.LastIndexOf("\n");
 					
 					// A line break already inside the window takes priority over a space. The text
-					// up to the break is written and the break is passed over: two characters for
-					// CRLF, one for a lone LF.
+					// up to the break is written with CRLF and the break is passed over: two
+					// characters for CRLF, one for a lone LF.
 					if (nEOL > -1 || nEOLx > -1) {
 						
 						if (nEOL > -1) {
@@ -484,7 +482,7 @@ namespace MailCore {
 							oTextBuilder.Append("\r\n");
 							nPosition += 2;
 						} else {
-							oTextBuilder.Append("\r");
+							oTextBuilder.Append("\r\n");
 							++nPosition;
 						}
 					} else if (nPosition == -1 || nPosition + 3 > nWrapLimit) {
@@ -528,19 +526,9 @@ namespace MailCore {
 					nLoop += nPosition;
 				}
 				
-				// Compares the original length, not the length after escaping. Text shorter than
-				// the limit never enters the loop and is appended whole, after the leading period
-				// is fixed.
-				if (sOriginalText.Length < nWrapLimit) {
-					if (nPosition > 0) {
-						sNewText = FixLeadingPeriod(sText.Substring(0, nPosition));
-					} else {
-						sNewText = sText;
-					}
-					oTextBuilder.Append(sNewText);
-				} else {
-					oTextBuilder.Append(sText.Substring(nLoop));
-				}
+				// What the loop left starts a line, as does text too short to enter the loop, so it
+				// is appended after its leading periods are fixed.
+				oTextBuilder.Append(FixLeadingPeriod(sText.Substring(nLoop)));
 			}
 			
 			return oTextBuilder.ToString();
@@ -555,7 +543,7 @@ namespace MailCore {
 		/// read by an SMTP server or it's callbak
 		/// </summary>
 		/// <param name="sLine">A line of data</param>
-		private static string FixLeadingPeriod(string sLine) {
+		protected static string FixLeadingPeriod(string sLine) {
 			sLine = sLine.Replace("\r\n.", "\r\n..");
 			
 			if (sLine.IndexOf('.') == 0) {

@@ -80,9 +80,9 @@ namespace MailCore {
 				return oResult;
 			}
 				
-			// Any code other than 250, including 251, counts as rejected. The method still returns
-			// SMTP_OK, so a rejected recipient does not stop the send.
-			if (m_nSmtpResponseCode != 250) {
+			// Any code other than 250 or 251 (forwarded) counts as rejected. The method still
+			// returns SUCCESS, so a rejected recipient does not stop the send.
+			if (m_nSmtpResponseCode != 250 && m_nSmtpResponseCode != 251) {
 				m_oUtil.WriteToLogFile(String.Format("Rejected({0}): {1}", ++EmailCountBad, sEmail));
 			} else {
 				m_oUtil.WriteToLogFile(String.Format("Added({0}): {1}", ++EmailCountGood, sEmail));
@@ -119,7 +119,7 @@ namespace MailCore {
 				if (oResult != ReturnCodes.SUCCESS || m_nSmtpResponseCode != 354) {
 					sMessage = String.Format("Failed to send DATA command (GetResponse)");
 					m_oUtil.CaptureError(sMessage);
-					return oResult;
+					return ReturnCodes.FAILURE_SEND_MESSAGE;
 				}
 			}
 						
@@ -133,9 +133,9 @@ namespace MailCore {
 				// client MUST add an extra dot to the <CRLF>. This effectively doubles any
 				// dots in the first character of a line. When the SMTP server receives
 				// the DATA, it will strip any extra dots.
-				// This Task is handled by the dotted Core.WrapText method.
+				// This Task is handled by Core.FixLeadingPeriod.
 					
-				sMessage = oStreamReader.ReadLine().Replace("\r\n.\r\n", "\r\n..\r\n");
+				sMessage = FixLeadingPeriod(oStreamReader.ReadLine());
 				
 				if (!TestMode) {
 					// Send the message body to the mail server
@@ -161,10 +161,10 @@ namespace MailCore {
 				
 				oResult = GetResponse();
 				
-				if (oResult != ReturnCodes.SUCCESS) {
+				if (oResult != ReturnCodes.SUCCESS || m_nSmtpResponseCode != 250) {
 					sMessage = String.Format("Failed to send End of DATA command (GetResponse)");
 					m_oUtil.CaptureError(sMessage);
-					return oResult;
+					return ReturnCodes.FAILURE_SEND_MESSAGE;
 				}
 			}
 			

@@ -92,9 +92,9 @@ namespace MailCore {
 			}
 			
 			oResult = ReturnCodes.SUCCESS;
-			// A comma-separated list is tried in order. Spaces around the names are not trimmed,
-			// so they become part of the host name given to Initialize.
-			sServers = m_sServer.Split(',');	// can list multiple servers
+			// A comma-separated list is tried in order. Host names hold no spaces, so any around
+			// the names are dropped.
+			sServers = m_sServer.Replace(" ", "").Split(',');	// can list multiple servers
 
 			// for each server listed...
 			foreach (string oneServer in sServers) {
@@ -153,9 +153,8 @@ namespace MailCore {
 								if (ConnectionRetries > 0) {
 									System.Threading.Thread.Sleep(ConnectionRetryDelay);
 								}
-								// Goes to the next try without closing the socket that is open.
-								// The next Initialize replaces the client without closing the old
-								// one.
+								// Closes the socket before the next try opens another.
+								CloseSocket();
 								continue;
 							}
 						}
@@ -210,12 +209,11 @@ namespace MailCore {
 			
 			oResult = GetResponse();
 
-			// On a reply code other than 250, oResult may still be SMTP_OK, so the caller can see
-			// success even though the error was captured.
+			// A reply code other than 250 is a failure even when the reply itself was read.
 			if (oResult != ReturnCodes.SUCCESS || m_nSmtpResponseCode != 250) {
 				sTempMessage = String.Format("Failed to send RSET command (GetResponse)");
 				m_oUtil.CaptureError(sTempMessage);
-				return oResult;
+				return ReturnCodes.FAILURE_SEND_MESSAGE;
 			}
 				
 			return ReturnCodes.SUCCESS;

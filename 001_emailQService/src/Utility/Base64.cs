@@ -112,10 +112,9 @@ namespace Utility {
 				throw new Exception(fe.Message);
 			}
 						
-			byte[] bytTran = msTransform.GetBuffer();
+			byte[] bytTran = msTransform.ToArray();
 			
-			// Uses the whole internal buffer length, so the returned string can end with NUL
-			// characters past the decoded data.
+			// ToArray holds only the decoded data, not the stream's unused capacity.
 			return  System.Text.Encoding.ASCII.GetString(bytTran, 0, bytTran.Length);
 		}
 
@@ -141,31 +140,14 @@ namespace Utility {
 				throw new Exception(fe.Message);
 			}
 			
-			byte[] bytTran = msTransform.GetBuffer();
+			// ToArray holds exactly the decoded bytes, zero bytes included, so its length is the
+			// length of the data.
+			byte[] bytTran = msTransform.ToArray();
 			
-			// The following weirdness is necessary because no criteria
-			// existed for software which uses this method to determine if the array was empty
 			// The code below will throw an exception if anything is wrong.
-			// Then all we have to do is make sure that the byte array is null-terminated.
-			// In other words, there is no way to know how long tran.Length actually is.
-			// Since these api's return a string, which has a definitive length,
-			// there's no reason to have a constraining limit on the byte array for this function.
 			byte[] bytTest = System.Convert.FromBase64String(Source);
 			
-			nLength = 0;
-			// Read Base64 bytes into counter
-			// This is just a safeguard anyway, because the exception would be thrown before
-			byte lastbyte = 1;
-			// nLength is set one before the second of the first two consecutive zero bytes, which
-			// is the index of the first of them. If no such pair exists, it stays 0. The returned
-			// array is the full internal buffer, not trimmed to nLength.
-			for (int i = 0; i < bytTran.Length; i++) {
-				if (lastbyte == 0 && bytTran[i] == 0) { // No, it's not a two wrongs make right thing
-					nLength = i - 1;
-					break;
-				}
-				lastbyte = bytTran[i];
-			}
+			nLength = bytTran.Length;
 			
 			string sChar = System.Text.Encoding.ASCII.GetString(bytTran, 0, bytTran.Length);
 			

@@ -30,7 +30,7 @@ namespace Utility
             {
                 EventLog.CreateEventSource("emailQ", "");
             }
-            oEventLog.Source = "emailQ.NET";
+            oEventLog.Source = "emailQ";
 
             try
             {
@@ -85,6 +85,7 @@ namespace Utility
             catch (Exception oException)
             {
                 oEventLog.WriteEntry(string.Format("The key {0}, may not exist.  Exception: {1}", sName, oException.Message), EventLogEntryType.Error);
+                oEmailQEngineRegistryKey.Close();
                 return null;
             }
  
@@ -107,7 +108,7 @@ namespace Utility
             {
                 EventLog.CreateEventSource("emailQ", "");
             }
-            oEventLog.Source = "emailQ.NET";
+            oEventLog.Source = "emailQ";
 
             try
             {
@@ -124,15 +125,17 @@ namespace Utility
 
                 if (oEmailQEngineRegistryKey == null)
                 {
-                    oVersionsRegistryKey.CreateSubKey("emailQ");
+                    oVersionsRegistryKey.CreateSubKey("emailQ").Close();
                     oEmailQEngineRegistryKey = oVersionsRegistryKey.OpenSubKey("emailQ", true);
 
                     if (oEmailQEngineRegistryKey == null)
                     {
                         oEventLog.WriteEntry("Unable to open the registry emailQEngine for 'emailQEngine'", EventLogEntryType.Error);
+                        oVersionsRegistryKey.Close();
                         return;
                     }
                 }
+                oVersionsRegistryKey.Close();
             }
 
             catch (ArgumentNullException oException)
@@ -168,6 +171,7 @@ namespace Utility
             {
                 oEventLog.WriteEntry("An unexpected error occurred while accessing the Registry: " + oException.Message, EventLogEntryType.Error);
             }
+            oEmailQEngineRegistryKey.Close();
         }
 	}
 }

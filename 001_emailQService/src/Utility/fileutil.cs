@@ -67,10 +67,15 @@ namespace Utility
 
             FileUtil.CreateFileStream(sPathname, false, true, out oFileStream, out oStreamWriter);
 
-            oStreamWriter.Write(sBuffer);
-
-            oStreamWriter.Close();
-            oFileStream.Close();
+            try
+            {
+                oStreamWriter.Write(sBuffer);
+            }
+            finally
+            {
+                oStreamWriter.Close();
+                oFileStream.Close();
+            }
         }
 
         internal static string FileToString(string sPathname)
@@ -78,9 +83,19 @@ namespace Utility
             FileStream oFileStream;
             StreamReader oStreamReader;
 
-            FileUtil.CreateReadStream(sPathname, out oFileStream, out oStreamReader);
+            // The file may still be open for writing, as the log file is, so writers may share it
+            oFileStream = new FileStream(sPathname, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            oStreamReader = new StreamReader(oFileStream);
 
-            return oStreamReader.ReadToEnd();
+            try
+            {
+                return oStreamReader.ReadToEnd();
+            }
+            finally
+            {
+                oStreamReader.Close();
+                oFileStream.Close();
+            }
         }
 
 

@@ -33,6 +33,7 @@ namespace emailQService
 			InitializeComponent();
 			// Add  constructor code after the InitializeComponent() call.
             eventLog = new EventLog();
+            eventLog.Source = "emailQ";
 
 		}
 
@@ -68,7 +69,8 @@ namespace emailQService
 		public override void Install(System.Collections.IDictionary iInstallData)
 		{
 			// The base installer registers the service first. Then an emailQ key is created under
-			// HKLM\Software for the settings the engine reads and writes.
+			// HKLM\Software for the settings the engine reads and writes. A failure is logged and
+			// thrown again, so that the install is rolled back.
 			try
 			{
 				//Let the Installer do its work
@@ -92,38 +94,45 @@ namespace emailQService
                 if(myKey == null) 
                 {
                     eventLog.WriteEntry("Error trying to install 'emailQ'");
+                    subkey.Close();
                     return;
                 }
 
-                // Only the Software key is closed here. myKey stays open until it is collected.
+                myKey.Close();
                 subkey.Close();
                           
 			}
 			catch(System.ArgumentNullException e)
 			{
                 eventLog.WriteEntry("Error with the argument subkey " + e.Message);
+                throw;
 			}
 			catch(System.Security.SecurityException e)
 			{                     
                 eventLog.WriteEntry("Error the user does not have access permission " + e.Message);
+                throw;
 			}
 			catch(System.IO.IOException e)
 			{
 
                 eventLog.WriteEntry("Error the registry key is closed " + e.Message);
+                throw;
 			}
 			catch(System.UnauthorizedAccessException e)
 			{
 
                 eventLog.WriteEntry("Error the user does not have access permission " + e.Message);
+                throw;
 			}
 			catch(System.ArgumentException e)
 			{
                 eventLog.WriteEntry("Error in the install data format " + e.Message);
+                throw;
 			}
 			catch (Exception ex)
 			{
                 eventLog.WriteEntry("A problem occured with the install " + ex.Message);
+                throw;
 			}
 
 		}
@@ -146,7 +155,9 @@ namespace emailQService
 				base.Uninstall(iInstallData);
                 
                 // Remove Registry Settings
-                Registry.LocalMachine.OpenSubKey("Software", true).DeleteSubKeyTree("emailQ");
+                RegistryKey subkey = Registry.LocalMachine.OpenSubKey("Software", true);
+                subkey.DeleteSubKeyTree("emailQ");
+                subkey.Close();
 
 			}
 			catch(System.ArgumentException e)

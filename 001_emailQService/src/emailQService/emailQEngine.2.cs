@@ -153,7 +153,7 @@ namespace emailQService
             // only succeeds the first time when run with enough access.
             if(!EventLog.SourceExists("emailQ"))
                 EventLog.CreateEventSource("emailQ", "");
-            m_oEventLog.Source="emailQ.NET";
+            m_oEventLog.Source="emailQ";
 
 			m_oThreads = new Hashtable();
 
@@ -215,12 +215,17 @@ namespace emailQService
 			m_oFileSystemWatcher.Created += new FileSystemEventHandler(this.FileSystemWatcherHandler);
 			m_oFileSystemWatcher.EnableRaisingEvents = true;
 
-			// Do an initial queue clean up
-			CleanupDirectory(QueueDirectory);
+			// The startup pass, the timer and the watcher share the queue, the handlers and the
+			// thread count, so each takes m_oThreads' lock while it works on them.
+			lock (m_oThreads)
+			{
+				// Do an initial queue clean up
+				CleanupDirectory(QueueDirectory);
 
-			// Handles files already waiting at startup instead of waiting for the first timer
-			// tick.
-			ProcessQueue();
+				// Handles files already waiting at startup instead of waiting for the first timer
+				// tick.
+				ProcessQueue();
+			}
 
 			return true;
 		}
@@ -258,16 +263,19 @@ namespace emailQService
 			// Elapsed event. It is re-enabled at the end.
 			m_oTimer.Enabled = false;
 
-			// Process Scheduled files
+			lock (m_oThreads)
+			{
+				// Process Scheduled files
 
-			ProcessScheduledDirectory();
+				ProcessScheduledDirectory();
 
-			// Check for new files
-			ProcessQueue();
+				// Check for new files
+				ProcessQueue();
 			
-			// check for cleanup
-			CleanupDirectory(QueueDirectory);
-			CleanupThreads();
+				// check for cleanup
+				CleanupDirectory(QueueDirectory);
+				CleanupThreads();
+			}
 
             // This only clears the running flag. The service's own timer sees the flag and stops
             // the service.
@@ -379,7 +387,10 @@ namespace emailQService
 		/// </summary>
 		private void FileSystemWatcherHandler(object source, System.IO.FileSystemEventArgs e)
 		{
-			AddFileToQueue(e.FullPath);
+			lock (m_oThreads)
+			{
+				AddFileToQueue(e.FullPath);
+			}
 		}
 
 		private void AddFileToQueue(string sFilename)
@@ -436,8 +447,8 @@ namespace emailQService
 					foreach (string sOneFilename in files)
 					{
 
-						if (m_oFileQueue.Contains(sFilename))break;
-						if (m_oThreads.Contains(sFilename))break;
+						if (m_oFileQueue.Contains(sOneFilename))break;
+						if (m_oThreads.Contains(sOneFilename))break;
 						
 						// Move each one
 						if (MoveQueueFile(scheduledDirectory, sOneFilename, Path.GetFileName(sOneFilename),false))

@@ -273,7 +273,7 @@ namespace emailQService
 
         public DeliveryEngine()
         {
-            m_oEventLog.Source = "emailQ.NET";
+            m_oEventLog.Source = "emailQ";
         }
 
         public void Deliver()
@@ -339,17 +339,20 @@ namespace emailQService
 
             if (bSendImmediatly) 
             {
-                PickupDirectory = ParseLineValue(GetFileLine(oStreamReader), "X-PickupDirectory");
+                // the message's own pickup folder, else the PickupDirectory setting
+                string sPickupDirectory = ParseLineValue(GetFileLine(oStreamReader), "X-PickupDirectory") ?? PickupDirectory;
                 CloseAndCleanup(oStreamReader,oFileStream);
-                if (PickupDirectory == null)
+                if (sPickupDirectory == null)
                 {
                     WriteToEventLog("Cannot determine Pickup Directory for " + Filename + " UNDELIVERABLE ", null,EventLogEntryType.Error);
                     MoveUndeliverableFile(Filename);
                     return;
                 }
 
-                SendMessageToPickup(Filename);
-                MoveQueueFile(QueueDirectory + "\\Sent", Filename, Path.GetFileName(Filename));
+                if (SendMessageToPickup(Filename, sPickupDirectory))
+                    MoveQueueFile(QueueDirectory + "\\Sent", Filename, Path.GetFileName(Filename));
+                else
+                    MoveUndeliverableFile(Filename);
             }
             else
             {
@@ -379,16 +382,18 @@ namespace emailQService
             }
         }
 
-        private void SendMessageToPickup(string sFilename)
+        private bool SendMessageToPickup(string sFilename, string sPickupDirectory)
         {
             try
             {
-                File.Copy(sFilename, string.Format("{0}\\{1}", PickupDirectory, Path.GetFileName(sFilename)));
+                File.Copy(sFilename, string.Format("{0}\\{1}", sPickupDirectory, Path.GetFileName(sFilename)));
             }
             catch (Exception oException)
             {
                 WriteToEventLog("Cannot determine Pickup Directory for " + Filename + " UNDELIVERABLE ", oException, EventLogEntryType.Error);
+                return false;
             }
+            return true;
         }
 
         private bool SendMessageDirect(string sServerAddress, StreamReader oStreamReader, string sFilename)

@@ -26,7 +26,7 @@ namespace emailQService
             if (!EventLog.SourceExists("emailQService"))
                 EventLog.CreateEventSource("emailQService", "");
            
-            m_oEventLog.Source = "emailQ.NET";
+            m_oEventLog.Source = "emailQService";
             // Setup the timer
             this.m_oRefreshTimer = new System.Timers.Timer();
 

@@ -95,15 +95,18 @@ namespace MailCore
         public int Timeout
         {
             get { return m_nTimeout; }
-            // m_oSmtpServ exists only after Initialize succeeds; setting this before then, or
-            // after CloseSocket, throws NullReferenceException.
+            // m_oSmtpServ exists only after Initialize succeeds; before then, or after
+            // CloseSocket, the value is only kept, and Initialize applies it to the next client.
             set
             {
                 m_nTimeout = value;
                 // Both directions get the same value, in milliseconds, so a stalled read and a
                 // stalled write fail after the same wait.
-                m_oSmtpServ.ReceiveTimeout = m_nTimeout;
-                m_oSmtpServ.SendTimeout = m_nTimeout;
+                if (m_oSmtpServ != null)
+                {
+                    m_oSmtpServ.ReceiveTimeout = m_nTimeout;
+                    m_oSmtpServ.SendTimeout = m_nTimeout;
+                }
             }
         }
 
@@ -186,6 +189,7 @@ namespace MailCore
             try
             {
                 m_oSmtpServ = new System.Net.Sockets.TcpClient(sServer, m_nPort);
+                Timeout = m_nTimeout;
             }
             catch (Exception eX)
             {
@@ -216,27 +220,21 @@ namespace MailCore
         }
 
         /// <summary>
-        /// Sends QUIT and waits for its reply before closing. If either step fails, the socket
-        /// stays open and m_bConnected stays true.
+        /// Sends QUIT and waits for its reply, then closes the socket whether or not either step
+        /// failed.
         /// </summary>
         public ReturnCodes Disconnect()
         {
             ReturnCodes nResult = SendRequest("QUIT");
 
-            if (nResult != ReturnCodes.SUCCESS)
+            if (nResult == ReturnCodes.SUCCESS)
             {
-                return nResult;
-            }
-            nResult = GetResponse();
-
-            if (nResult != ReturnCodes.SUCCESS)
-            {
-                return nResult;
+                nResult = GetResponse();
             }
 
             m_bConnected = false;
             CloseSocket();
-            return ReturnCodes.SUCCESS;
+            return nResult;
         }
 
         /// <summary>
@@ -388,10 +386,12 @@ namespace MailCore
             {
                 try
                 {
-                    do
+                    // null means the server closed the connection
+                    m_sResponse = m_oReadStream.ReadLine();
+                    if (m_sResponse == null)
                     {
-                        m_sResponse = m_oReadStream.ReadLine();
-                    } while (m_sResponse == null);
+                        return ReturnCodes.FAILURE_SOCKET_ERROR;
+                    }
 
                     m_oResponseList.Add(m_sResponse);
                 }
@@ -553,7 +553,7 @@ namespace MailCore
                         }
                         else
                         {
-                            sRetval.Append("\r");
+                            sRetval.Append("\r\n");
                             nWrapTo++;
                         }
                     }
@@ -604,26 +604,9 @@ namespace MailCore
                     }
                     nCurrPos += nWrapTo;
                 }
-                // nLineLength is still -1 when the loop never ran, so short texts take the else
-                // branch and are appended whole.
-                if (sOriginalText.Length < nLineLength)
-                {
-                    if (nWrapTo > 0)
-                    {
-                        sLine = FixLeadingPeriod(sText.Substring(0, nWrapTo));
-                    }
-                    else
-                    {
-                        sLine = sText;
-                    }
-                    sRetval.Append(sLine);
-                }
-                else
-                {
-                    // trim off any extra text and append the rest
-                    // could be empty
-                    sRetval.Append(sText.Substring(nCurrPos));
-                }
+                // append the rest, the whole text when the loop never ran; it starts a line, so
+                // its leading periods are fixed. could be empty
+                sRetval.Append(FixLeadingPeriod(sText.Substring(nCurrPos)));
             }
             // return the sText we have wrapped at nWrapPos
             return sRetval.ToString();
@@ -632,7 +615,7 @@ namespace MailCore
         /// SMTP ends the DATA section at a line holding only ".", so every line that starts with
         /// "." has a second dot added in front. Embedded "\r\n." sequences get the same treatment.
         /// </summary>
-        private static string FixLeadingPeriod(string sLine)
+        protected static string FixLeadingPeriod(string sLine)
         {
             sLine = sLine.Replace("\r\n.", "\r\n..");
 

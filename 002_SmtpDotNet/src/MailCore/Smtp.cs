@@ -152,16 +152,16 @@ namespace MailCore
                 {
                     sBufferTrue = String.Format("Failed to send DATA command (GetResponse)");
                     m_oUtil.CaptureError(sBufferTrue);
-                    return nResult;
+                    return ReturnCodes.FAILURE_SEND_MESSAGE;
                 }
             }
 
             while (oStreamReader.Peek() > -1)
             {
                 sBufferTrue = oStreamReader.ReadLine();
-                // ReadLine strips line breaks, so this replacement never finds its pattern.
-                // Leading dots are not doubled here.
-                sBufferTrue = sBufferTrue.Replace("\r\n.\r\n", "\r\n..\r\n");
+                // A line that starts with a dot gets a second one, so a line of a single dot does
+                // not end the DATA section.
+                sBufferTrue = FixLeadingPeriod(sBufferTrue);
 
                 if (!TestMode)
                 {
@@ -188,14 +188,13 @@ namespace MailCore
                 return nResult;
             }
 
-            // The reply code to the final "." is not checked, so a 5xx rejection still returns
-            // SUCCESS.
+            // Only 250 to the final "." means the server took the message.
             nResult = GetResponse();
-            if (nResult != ReturnCodes.SUCCESS)
+            if (nResult != ReturnCodes.SUCCESS || m_nSmtpResponseCode != 250)
             {
                 sBufferTrue = string.Format("Failed to send End of DATA command (GetResponse)");
                 m_oUtil.CaptureError(sBufferTrue);
-                return nResult;
+                return ReturnCodes.FAILURE_SEND_MESSAGE;
             }
             }
 

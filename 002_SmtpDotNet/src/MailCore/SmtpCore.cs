@@ -156,8 +156,8 @@ namespace MailCore
                     sMessage = String.Format("Connecting to {0} (Try {1} of {2})", sServer, nRetry + 1, ConnectionRetries + 1);
                     m_oUtil.WriteToLogFile(sMessage);
 
-                    // The greeting names the server host rather than this machine.
-                    if (SendRequest("EHLO " + sServer) == ReturnCodes.SUCCESS)
+                    // The greeting names this machine.
+                    if (SendRequest("EHLO " + System.Net.Dns.GetHostName()) == ReturnCodes.SUCCESS)
                     {
                         nResult = GetResponse();
 
@@ -172,7 +172,7 @@ namespace MailCore
                         else if (m_nSmtpResponseCode == 500)
                         {
                             // No support for Extended SMTP try basic SMTP <g>
-                            nResult = SendRequest("HELO " + sServer);
+                            nResult = SendRequest("HELO " + System.Net.Dns.GetHostName());
 
                             if (nResult == ReturnCodes.SUCCESS)
                             {
@@ -264,9 +264,8 @@ namespace MailCore
         }
 
         /// <summary>
-        /// Sends RSET to drop the current sender and recipients while keeping the connection. When
-        /// the command was sent but the reply code was not 250, this returns SUCCESS after logging
-        /// the error, because nResult is what gets returned.
+        /// Sends RSET to drop the current sender and recipients while keeping the connection. A
+        /// reply code other than 250 is logged and returned as a failure.
         /// </summary>
         public ReturnCodes Reset()
         {
@@ -286,7 +285,7 @@ namespace MailCore
             {
                 sMessage = string.Format("Failed to send RSET command (GetResponse)");
                 m_oUtil.CaptureError(sMessage);
-                return nResult;
+                return ReturnCodes.FAILURE_SEND_MESSAGE;
             }
 
             return ReturnCodes.SUCCESS;

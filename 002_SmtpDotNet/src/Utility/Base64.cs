@@ -105,9 +105,8 @@ namespace Utility
 			{
 				throw new System.Exception(e.Message);
 			}
-			byte[] ArrayOutput = MemStreamObj.GetBuffer();
-			// The whole GetBuffer array is decoded, so unused capacity past the data shows up as
-			// trailing '\0' characters.
+			// ToArray holds only the decoded data, not the stream's unused capacity.
+			byte[] ArrayOutput = MemStreamObj.ToArray();
 			return Encoding.ASCII.GetString(ArrayOutput, 0, ArrayOutput.Length);
 		}
 
@@ -143,24 +142,13 @@ namespace Utility
 			{
 				throw new System.Exception(e.Message);
 			}
-			byte[] ArrayOutput = MemStreamObj.GetBuffer();
+			// ToArray holds exactly the decoded bytes, zero bytes included.
+			byte[] ArrayOutput = MemStreamObj.ToArray();
 
 			// Throws FormatException on input that Convert rejects; the result is discarded.
 			Convert.FromBase64String(Source);
 
-			//we need to compute a length because 
-			//we could be dealing with a byte array
-			byte sLast = (byte)1;
-			for (int idx = 0; idx < ArrayOutput.Length; idx++)
-			{
-				if (sLast == 0 && ArrayOutput[idx] == 0)
-				{
-					//we are marked as a valid byte but it is 0
-					nLength = idx - 1;
-					break; 
-				}
-				sLast = ArrayOutput[idx];
-			}
+			nLength = ArrayOutput.Length;
 
 			return ArrayOutput;
 		}

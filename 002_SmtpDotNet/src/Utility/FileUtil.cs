@@ -74,8 +74,15 @@ namespace Utility {
 			FileStream oFileStream;
 			StreamReader oStreamReader;
 			
-			CreateReadStream(sPathname, out oFileStream,out oStreamReader);
-			return oStreamReader.ReadToEnd();
+			// The file may still be open for writing, as the log file is, so writers may share it
+			oFileStream = new FileStream(sPathname, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+			oStreamReader = new StreamReader(oFileStream);
+			try {
+				return oStreamReader.ReadToEnd();
+			} finally {
+				oStreamReader.Close();
+				oFileStream.Close();
+			}
 		}
 
 		internal static string GetTempFilename(string sPrefix, string sDirectory, string sExtension) {

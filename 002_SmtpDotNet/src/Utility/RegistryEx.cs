@@ -19,7 +19,7 @@ namespace Utility {
 				EventLog.CreateEventSource("emailQ", "");
 			}
 
-			m_oEventLog.Source = "emailQ.NET";
+			m_oEventLog.Source = "emailQ";
 			
 			try {
 
@@ -63,6 +63,7 @@ namespace Utility {
 			} 
 			catch (Exception ex) {
 				m_oEventLog.WriteEntry(string.Format("The key {0}, may not exist.  Exception: {1}", sName, ex.Message), EventLogEntryType.Error);
+				RK.Close();
 				return null;
 			}
 
@@ -80,7 +81,7 @@ namespace Utility {
 				EventLog.CreateEventSource("emailQ", "");
 			}
 
-			m_oEventLog.Source = "emailQ.NET";
+			m_oEventLog.Source = "emailQ";
 
 			try {
 
@@ -94,14 +95,16 @@ namespace Utility {
 				RK = RKSoftware.OpenSubKey("emailQ", true);
 
 				if (RK == null) {
-					RKSoftware.CreateSubKey("emailQ");
+					RKSoftware.CreateSubKey("emailQ").Close();
 					RK = RKSoftware.OpenSubKey("emailQ", true);
 					if (RK == null) {
 						m_oEventLog.WriteEntry("Unable to open the registry emailQEngine for 'emailQEngine'", EventLogEntryType.Error);
+						RKSoftware.Close();
 						return;
 					}
 
 				}
+				RKSoftware.Close();
 
 			}
 			catch (ArgumentNullException ex) {
@@ -127,6 +130,7 @@ namespace Utility {
 			catch (Exception ex) {
 				m_oEventLog.WriteEntry("An unexpected error occurred while accessing the Registry: " + ex.Message, EventLogEntryType.Error);
 			}
+			RK.Close();
 
 		}
 	}

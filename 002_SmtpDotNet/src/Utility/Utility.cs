@@ -23,7 +23,7 @@ namespace Utility {
 			while (enumerator.MoveNext()) {
 				sBuffer = enumerator.Current;
 				sBufferLoop = sBuffer.Replace("\r\n", "<br>");
-				if (sBufferLoop.LastIndexOf("<br>") == -1 || sBufferLoop.LastIndexOf("<br>") != sBufferLoop.Length) {
+				if (sBufferLoop.LastIndexOf("<br>") == -1 || sBufferLoop.LastIndexOf("<br>") != sBufferLoop.Length - 4) {
 					sBufferLoop += "<br>";
 				}
 				htmlCollection.Add(sBufferLoop);
@@ -93,7 +93,7 @@ namespace Utility {
 		}
 
 		public string GetLogFileString(bool htmlEncode) {
-			string sLogBuffer = null;
+			string sLogBuffer = "";
 			string sBuffer;
 
 			if (InMemoryLog == false) {
@@ -105,7 +105,7 @@ namespace Utility {
 					CaptureException(ex);
 					return null;
 				}
-			} else {
+			} else if (m_oMemoryLog != null) {
 				StringEnumerator enumerator = m_oMemoryLog.GetEnumerator();
 				while (enumerator.MoveNext()) {
 					sBuffer = enumerator.Current;

@@ -66,12 +66,14 @@ namespace emailQManager
 			m_oTimer.Elapsed  += new System.Timers.ElapsedEventHandler(this.CheckSystemTimer);
 			m_oTimer.AutoReset = true;
 			m_oTimer.Enabled = false;
+			m_oTimer.SynchronizingObject = this;	// Elapsed runs on the window's thread
 
 			m_oRefreshTimer = new System.Timers.Timer();
 			m_oRefreshTimer.Interval = 60000;
 			m_oRefreshTimer.Elapsed  += new System.Timers.ElapsedEventHandler(this.CheckRefreshTimer);
 			m_oRefreshTimer.AutoReset = true;
 			m_oRefreshTimer.Enabled = true;
+			m_oRefreshTimer.SynchronizingObject = this;
 			
 			// Settings must be loaded before the controller is created and StartUp runs, because
 			// StartUp and CheckServiceInstalled read m_bRunAsService.
@@ -79,7 +81,12 @@ namespace emailQManager
 
 			m_oServiceController = new ServiceController("emailQ");
 
-			CheckServiceInstalled();
+			// Without the service, application mode is the only one that can run.
+			if(!CheckServiceInstalled())
+			{
+				chkRunAsService.Checked = false;
+				m_bRunAsService = false;
+			}
 			
 			StartUp();
 
@@ -657,16 +664,17 @@ namespace emailQManager
 
  		public	bool	StartServiceMode()
 		{
-			// Falling back to application mode is done only when the service is missing and the
-			// box is ticked. In every other case any in-process engine is disposed first, so the
-			// engine and the service never send at the same time.
-			if(!CheckServiceInstalled() && chkRunAsService.Checked)
+			// When the service is missing, application mode is started instead. Otherwise any
+			// in-process engine is disposed first, so the engine and the service never send at
+			// the same time.
+			if(!CheckServiceInstalled())
 			{
 				MessageBox.Show("The emailQ.NET service is not installed.\nemailQ.NET will be run in Application Mode");
 				chkRunAsService.Checked = false;
 				m_bRunAsService = false;
 				SaveSettings();
 				btnApply.Enabled = false;
+				return StartApplicationMode();
 			}
 			else
 			{
@@ -683,14 +691,17 @@ namespace emailQManager
 				{
 					m_oServiceController.Start();
 
-					// Polls every 100 ms until the service reports Running, with no timeout, so a
-					// service that never reaches Running keeps the panel busy inside this loop.
+					// Polls every 100 ms while the service is starting, for 30 seconds at most; a
+					// service that is not Running then has failed to start.
+					DateTime dtGiveUp = DateTime.Now.AddSeconds(30);
 					do
 					{
 						m_oServiceController.Refresh();
 						System.Threading.Thread.Sleep(100);
 						ShowServiceStatus();
-					}while(m_oServiceController.Status != ServiceControllerStatus.Running);
+					}while((m_oServiceController.Status == ServiceControllerStatus.StartPending) && (DateTime.Now < dtGiveUp));
+					if(m_oServiceController.Status != ServiceControllerStatus.Running)
+						throw new InvalidOperationException("The service is " + m_oServiceController.Status);
 					System.Threading.Thread.Sleep(1000);
 				}
 				catch (Exception excep)
@@ -722,15 +733,18 @@ namespace emailQManager
 				{
 					m_oServiceController.Stop();
 				
-					// Polls every 100 ms until the service reports Stopped, with no timeout; the
+					// Polls every 100 ms while the service is stopping, for 30 seconds at most; the
 					// 2000 ms pause after it gives the service time to let go of the queue before
 					// anything else starts.
+					DateTime dtGiveUp = DateTime.Now.AddSeconds(30);
 					do
 					{
 						m_oServiceController.Refresh();
 						System.Threading.Thread.Sleep(100);
 						ShowServiceStatus();
-					}while(m_oServiceController.Status != ServiceControllerStatus.Stopped);
+					}while((m_oServiceController.Status == ServiceControllerStatus.StopPending) && (DateTime.Now < dtGiveUp));
+					if(m_oServiceController.Status != ServiceControllerStatus.Stopped)
+						throw new InvalidOperationException("The service is " + m_oServiceController.Status);
 					System.Threading.Thread.Sleep(2000);
 				}
 				catch (Exception excep)
@@ -773,6 +787,9 @@ namespace emailQManager
 
 		private void btnApply_Click(object sender, System.EventArgs e)
 		{
+			// The mode that runs now; it stays the mode when the restart is declined.
+			bool bRunAsService = m_bRunAsService;
+
 			SaveSettings();
 			btnApply.Enabled = false;
 
@@ -785,6 +802,8 @@ namespace emailQManager
 					if(!StartApplicationMode())
 						return;
 				}
+				else
+					m_bRunAsService = bRunAsService;
 			}
 			else
 			{
@@ -795,6 +814,8 @@ namespace emailQManager
 					if(!StartServiceMode())
 						return;
 				}
+				else
+					m_bRunAsService = bRunAsService;
 			}               
 			SetRunningModeText();
 		}
@@ -845,7 +866,7 @@ namespace emailQManager
 			catch (Exception excep)
 			{
 				MessageBox.Show("The service could not be started." + "\n" + excep.Message);
-				lblStatus.Text = string.Format("{0}", m_oServiceController.Status);
+				lblStatus.Text = "Unknown";
 				btnStart.Enabled = false;
 				btnStop.Enabled = false;
 				if(m_oRefreshTimer != null)
@@ -938,9 +959,11 @@ namespace emailQManager
 	
 			try
 			{
-				// Only checks that the text parses as an Int32. The lower limit of 15 in the
-				// message is not enforced here, so 0 or a negative number is accepted.
-				Convert.ToInt32(txtDirectoryScanFrequency.Text);
+				// Checks that the text parses as an Int32 that is not negative. The lower limit of 15
+				// in the message is not enforced here, as each keystroke comes here and "3" starts
+				// "30"; 0 makes the engine use 60.
+				if(Convert.ToInt32(txtDirectoryScanFrequency.Text) < 0)
+					throw new FormatException();
 			}
 			catch (Exception)
 			{

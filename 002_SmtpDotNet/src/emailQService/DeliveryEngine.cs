@@ -25,7 +25,7 @@ namespace emailQService {
 
 		public DeliveryEngine() {
 
-			m_oEventLog.Source = "emailQ.NET";
+			m_oEventLog.Source = "emailQ";
 
 		}
 
@@ -57,6 +57,8 @@ namespace emailQService {
 			}
 
 			if (dtSchedule > DateTime.Now) {
+				oStreamReader.Close();
+				oFileStream.Close();
 				return;
 			}
 
@@ -78,12 +80,13 @@ namespace emailQService {
 
 			if (bSendToPickupDirectory) {
 
-				PickupDirectory = ParseLineValue(GetFileLine(oStreamReader), "X-PickupDirectory");
+				// the message's own pickup folder, else the PickupDirectory setting
+				string sPickupDirectory = ParseLineValue(GetFileLine(oStreamReader), "X-PickupDirectory") ?? PickupDirectory;
 
 				CloseAndCleanup(oStreamReader, oFileStream);
 
 
-				if (PickupDirectory == null) {
+				if (sPickupDirectory == null) {
 					WriteToEventLog("Cannot determine Pickup Directory for " + Filename + " UNDELIVERABLE ", null, EventLogEntryType.Error);
 
 					MoveUndeliverableFile(Filename);
@@ -91,8 +94,11 @@ namespace emailQService {
 				}
 
 
-				SendMessageToPickup(Filename);
-				MoveQueueFile(QueueDirectory + "\\Sent", Filename, Path.GetFileName(Filename));
+				if (SendMessageToPickup(Filename, sPickupDirectory)) {
+					MoveQueueFile(QueueDirectory + "\\Sent", Filename, Path.GetFileName(Filename));
+				} else {
+					MoveUndeliverableFile(Filename);
+				}
 				return;
 
 			} else { // end if send to pickup directory
@@ -120,14 +126,16 @@ namespace emailQService {
 		/// <summary>
 		/// This function will take the file that has been queued and copy
 		/// it to the pickup directory so that IIS or another agency can 
-		/// complete the delivery.
+		/// complete the delivery. Returns false when the copy fails.
 		/// </summary>
-		private void SendMessageToPickup(string sFilename) {
+		private bool SendMessageToPickup(string sFilename, string sPickupDirectory) {
 			try {
-				File.Copy(sFilename, string.Format("{0}\\{1}", PickupDirectory, Path.GetFileName(sFilename)));
+				File.Copy(sFilename, string.Format("{0}\\{1}", sPickupDirectory, Path.GetFileName(sFilename)));
 			} catch (Exception ex) {
 				WriteToEventLog("Cannot determine Pickup Directory for " + Filename + " UNDELIVERABLE ", ex, EventLogEntryType.Error);
+				return false;
 			}
+			return true;
 		}
 
 		private bool SendMessageDirect(string sServerAddress, StreamReader oStreamReader, string sFilename) {
