@@ -35,23 +35,23 @@ namespace Utility
             try
             {
                 // open the Local_Machine/Software/emailQ key
-                RegistryKey oVersionsRegistryKey = Registry.LocalMachine.OpenSubKey("Software");
+                RegistryKey oSoftwareRegistryKey = Registry.LocalMachine.OpenSubKey("Software");
 
-                if (oVersionsRegistryKey == null)
+                if (oSoftwareRegistryKey == null)
                 {
                     oEventLog.WriteEntry("Unable to open the registry Software key for 'emailQEngine'", EventLogEntryType.Error);
                     return null;
                 }
 
-                oEmailQEngineRegistryKey = oVersionsRegistryKey.OpenSubKey("emailQ");
+                oEmailQEngineRegistryKey = oSoftwareRegistryKey.OpenSubKey("emailQ");
 
                 if (oEmailQEngineRegistryKey == null)
                 {
                     oEventLog.WriteEntry("Unable to open the registry emailQEngine for 'emailQEngine'", EventLogEntryType.Error);
-                    oVersionsRegistryKey.Close();
+                    oSoftwareRegistryKey.Close();
                     return null;
                 }
-                oVersionsRegistryKey.Close();
+                oSoftwareRegistryKey.Close();
             }
 
             catch (ArgumentNullException oException)
@@ -113,29 +113,29 @@ namespace Utility
             try
             {
                 // open or create the Local_Machine/Software/emailQ key
-                RegistryKey oVersionsRegistryKey = Registry.LocalMachine.OpenSubKey("Software", true);
+                RegistryKey oSoftwareRegistryKey = Registry.LocalMachine.OpenSubKey("Software", true);
 
-                if (oVersionsRegistryKey == null)
+                if (oSoftwareRegistryKey == null)
                 {
                     oEventLog.WriteEntry("Unable to open the registry Software key for 'emailQEngine'", EventLogEntryType.Error);
                     return;
                 }
 
-                oEmailQEngineRegistryKey = oVersionsRegistryKey.OpenSubKey("emailQ", true);
+                oEmailQEngineRegistryKey = oSoftwareRegistryKey.OpenSubKey("emailQ", true);
 
                 if (oEmailQEngineRegistryKey == null)
                 {
-                    oVersionsRegistryKey.CreateSubKey("emailQ").Close();
-                    oEmailQEngineRegistryKey = oVersionsRegistryKey.OpenSubKey("emailQ", true);
+                    oSoftwareRegistryKey.CreateSubKey("emailQ").Close();
+                    oEmailQEngineRegistryKey = oSoftwareRegistryKey.OpenSubKey("emailQ", true);
 
                     if (oEmailQEngineRegistryKey == null)
                     {
                         oEventLog.WriteEntry("Unable to open the registry emailQEngine for 'emailQEngine'", EventLogEntryType.Error);
-                        oVersionsRegistryKey.Close();
+                        oSoftwareRegistryKey.Close();
                         return;
                     }
                 }
-                oVersionsRegistryKey.Close();
+                oSoftwareRegistryKey.Close();
             }
 
             catch (ArgumentNullException oException)

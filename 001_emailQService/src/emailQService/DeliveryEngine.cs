@@ -281,7 +281,7 @@ namespace emailQService
            
             FileStream oFileStream;
             StreamReader oStreamReader;
-            bool bReturnValue = true;
+            bool bSendSuccessful = true;
 
             try
             {
@@ -303,7 +303,7 @@ namespace emailQService
             }
 
             DateTime dtSendDateTime;
-            bool bSendImmediatly;
+            bool bSendToPickupDirectory;
             string sServerAddress;
             try
             {
@@ -335,9 +335,9 @@ namespace emailQService
                 return;
             }
 
-            bSendImmediatly = ParseLineValue(GetFileLine(oStreamReader), "X-SendToPickupDirectory") == "True" ? true : false;
+            bSendToPickupDirectory = ParseLineValue(GetFileLine(oStreamReader), "X-SendToPickupDirectory") == "True" ? true : false;
 
-            if (bSendImmediatly) 
+            if (bSendToPickupDirectory) 
             {
                 // the message's own pickup folder, else the PickupDirectory setting
                 string sPickupDirectory = ParseLineValue(GetFileLine(oStreamReader), "X-PickupDirectory") ?? PickupDirectory;
@@ -356,9 +356,9 @@ namespace emailQService
             }
             else
             {
-                bReturnValue = SendMessageDirect(sServerAddress, oStreamReader, Filename);
+                bSendSuccessful = SendMessageDirect(sServerAddress, oStreamReader, Filename);
                 CloseAndCleanup(oStreamReader,oFileStream);
-                if (!bReturnValue)
+                if (!bSendSuccessful)
                 {
                     MoveUndeliverableFile(Filename);
                 }

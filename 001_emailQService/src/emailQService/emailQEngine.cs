@@ -397,12 +397,12 @@ namespace emailQService
 		{
 			string scheduledDirectory = QueueDirectory + "\\Scheduled";
 			string directory = Path.GetDirectoryName(sFilename);
-			DateTime iCreationTime;
+			DateTime dtCreationTime;
 			DateTime systemTime = DateTime.Now;
 	
 			try
 			{
-				iCreationTime = File.GetCreationTime(sFilename);
+				dtCreationTime = File.GetCreationTime(sFilename);
 
 			}
 			catch (Exception)
@@ -418,7 +418,7 @@ namespace emailQService
 	
 	
 			// Check the file datestamp
-			if (systemTime > iCreationTime)
+			if (systemTime > dtCreationTime)
 			{
 				// Current date after the creation date
 				// add to the queue
