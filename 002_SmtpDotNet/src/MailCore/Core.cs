@@ -242,7 +242,7 @@ namespace MailCore
         /// </summary>
         protected ReturnCodes SendRequest(string sRequest)
         {
-            byte[] m_bWriteBuffer;
+            byte[] bytWriteBuffer;
             // SMTP ends every command line with CRLF, so callers pass bare text. Passing "\r\n."
             // therefore puts ".\r\n" on the wire after the blank line it starts with.
             string ccCRLF = "\r\n";
@@ -267,8 +267,8 @@ namespace MailCore
             {
                 // Encoding.Default is the machine's ANSI code page, so characters outside it are
                 // replaced before they are sent.
-                m_bWriteBuffer = Encoding.Default.GetBytes(sRequest.ToCharArray());
-                m_oNetStream.Write(m_bWriteBuffer, 0, m_bWriteBuffer.Length);
+                bytWriteBuffer = Encoding.Default.GetBytes(sRequest.ToCharArray());
+                m_oNetStream.Write(bytWriteBuffer, 0, bytWriteBuffer.Length);
             }
             catch (Exception eX)
             {

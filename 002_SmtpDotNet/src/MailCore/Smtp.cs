@@ -129,7 +129,7 @@ namespace MailCore
         /// ReturnCodes.FAILURE_SEND_MESSAGE</returns>
         public ReturnCodes SendMessage(StreamReader oStreamReader)
 		{
-			string sBufferTrue = null;
+			string sBuffer = null;
 			StringBuilder oStringBuilder = new System.Text.StringBuilder();
 			ReturnCodes nResult = ReturnCodes.SUCCESS;
 
@@ -141,8 +141,8 @@ namespace MailCore
             {
                 if (SendRequest("DATA") != ReturnCodes.SUCCESS)
                 {
-                    sBufferTrue = string.Format("Failed to send DATA command (SendRequest)");
-                    m_oUtil.CaptureError(sBufferTrue);
+                    sBuffer = string.Format("Failed to send DATA command (SendRequest)");
+                    m_oUtil.CaptureError(sBuffer);
                     return ReturnCodes.FAILURE_SEND_MESSAGE;
                 }
 
@@ -150,31 +150,31 @@ namespace MailCore
 
                 if (nResult != ReturnCodes.SUCCESS || m_nSmtpResponseCode != 354)
                 {
-                    sBufferTrue = String.Format("Failed to send DATA command (GetResponse)");
-                    m_oUtil.CaptureError(sBufferTrue);
+                    sBuffer = String.Format("Failed to send DATA command (GetResponse)");
+                    m_oUtil.CaptureError(sBuffer);
                     return ReturnCodes.FAILURE_SEND_MESSAGE;
                 }
             }
 
             while (oStreamReader.Peek() > -1)
             {
-                sBufferTrue = oStreamReader.ReadLine();
+                sBuffer = oStreamReader.ReadLine();
                 // A line that starts with a dot gets a second one, so a line of a single dot does
                 // not end the DATA section.
-                sBufferTrue = FixLeadingPeriod(sBufferTrue);
+                sBuffer = FixLeadingPeriod(sBuffer);
 
                 if (!TestMode)
                 {
-                    if (SendRequest(sBufferTrue) != ReturnCodes.SUCCESS)
+                    if (SendRequest(sBuffer) != ReturnCodes.SUCCESS)
                     {
-                        sBufferTrue = String.Format("Failed to send message body (SendRequest)");
-                        m_oUtil.CaptureError(sBufferTrue);
+                        sBuffer = String.Format("Failed to send message body (SendRequest)");
+                        m_oUtil.CaptureError(sBuffer);
                         return ReturnCodes.FAILURE_SEND_MESSAGE;
                     }
                 }
                 else
                 {
-                    oStringBuilder.Append(sBufferTrue);
+                    oStringBuilder.Append(sBuffer);
                 }
             }
             if (!TestMode)
@@ -183,8 +183,8 @@ namespace MailCore
 
             if (nResult != ReturnCodes.SUCCESS)
             {
-                sBufferTrue = string.Format("Failed to send End of DATA command (SendRequest)");
-                m_oUtil.CaptureError(sBufferTrue);
+                sBuffer = string.Format("Failed to send End of DATA command (SendRequest)");
+                m_oUtil.CaptureError(sBuffer);
                 return nResult;
             }
 
@@ -192,8 +192,8 @@ namespace MailCore
             nResult = GetResponse();
             if (nResult != ReturnCodes.SUCCESS || m_nSmtpResponseCode != 250)
             {
-                sBufferTrue = string.Format("Failed to send End of DATA command (GetResponse)");
-                m_oUtil.CaptureError(sBufferTrue);
+                sBuffer = string.Format("Failed to send End of DATA command (GetResponse)");
+                m_oUtil.CaptureError(sBuffer);
                 return ReturnCodes.FAILURE_SEND_MESSAGE;
             }
             }

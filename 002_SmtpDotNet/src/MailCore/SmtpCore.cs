@@ -296,28 +296,28 @@ namespace MailCore
 		/// </summary>
 		protected void AddRecordToEmailReport(int nType, string sEmailAddress)
 		{
-			object[] objs = new object[1];
-			string sanswer = null;
+			object[] oRowValues = new object[1];
+			string sTable = null;
 			DataRow oDataRow;
 
 			switch (nType)
 			{
 				case (int)SmtpCore.EmailReportTypes.BAD:
-					sanswer = "bad";
+					sTable = "bad";
 					break;
 				case (int)SmtpCore.EmailReportTypes.TEMP:
-					sanswer = "temp";
+					sTable = "temp";
 					break;
 				case (int)SmtpCore.EmailReportTypes.GOOD:
 				default:
-					sanswer = "good";
+					sTable = "good";
 					break;
 			}
 
-			oDataRow = m_oEmailReport.Tables[sanswer].NewRow();
-			objs[0] = sEmailAddress;
-			oDataRow.ItemArray = objs;
-			m_oEmailReport.Tables[sanswer].Rows.Add(oDataRow);
+			oDataRow = m_oEmailReport.Tables[sTable].NewRow();
+			oRowValues[0] = sEmailAddress;
+			oDataRow.ItemArray = oRowValues;
+			m_oEmailReport.Tables[sTable].Rows.Add(oDataRow);
 		}
 
 		/// <summary>
@@ -326,24 +326,24 @@ namespace MailCore
 		/// </summary>
 		protected void MergeEmailReport(int nType)
 		{
-			string sanswer = null;
+			string sTable = null;
 
 			switch (nType)
 			{
 				case (int)SmtpCore.EmailReportTypes.GOOD:
-					sanswer = "good";
+					sTable = "good";
 					break;
 				case (int)SmtpCore.EmailReportTypes.BAD:
-					sanswer = "bad";
+					sTable = "bad";
 					break;
 				default:
-					sanswer = "good";
+					sTable = "good";
 					break;
 			}
 
 			foreach (DataRow oRow in EmailReport.Tables["temp"].Rows)
 			{
-				m_oEmailReport.Tables[sanswer].ImportRow(oRow);
+				m_oEmailReport.Tables[sTable].ImportRow(oRow);
 			}
 
 			m_oEmailReport.Tables["temp"].Rows.Clear();

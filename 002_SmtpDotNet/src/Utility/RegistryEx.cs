@@ -11,126 +11,126 @@ namespace Utility {
 
 		public static string GetemailQRegKeyValue(string sName) {
 
-			RegistryKey RK;
+			RegistryKey oEmailQEngineRegistryKey;
 			string sValue = null;
-			EventLog m_oEventLog = new EventLog();
+			EventLog oEventLog = new EventLog();
 
 			if (EventLog.SourceExists("emailQ") == false) {
 				EventLog.CreateEventSource("emailQ", "");
 			}
 
-			m_oEventLog.Source = "emailQ";
+			oEventLog.Source = "emailQ";
 			
 			try {
 
-				RegistryKey RKSoftware = Registry.LocalMachine.OpenSubKey("Software");
+				RegistryKey oSoftwareRegistryKey = Registry.LocalMachine.OpenSubKey("Software");
 
-				if (RKSoftware == null) {
-					m_oEventLog.WriteEntry("Unable to open the registry Software key for 'emailQEngine'",EventLogEntryType.Error);
+				if (oSoftwareRegistryKey == null) {
+					oEventLog.WriteEntry("Unable to open the registry Software key for 'emailQEngine'",EventLogEntryType.Error);
 					return null;
 				}
 
-				RK = RKSoftware.OpenSubKey("emailQ");
+				oEmailQEngineRegistryKey = oSoftwareRegistryKey.OpenSubKey("emailQ");
 
-				if (RK == null) {
-					m_oEventLog.WriteEntry("Unable to open the registry emailQEngine for 'emailQEngine'", EventLogEntryType.Error);
-					RKSoftware.Close();
+				if (oEmailQEngineRegistryKey == null) {
+					oEventLog.WriteEntry("Unable to open the registry emailQEngine for 'emailQEngine'", EventLogEntryType.Error);
+					oSoftwareRegistryKey.Close();
 					return null;
 				}
 
-				RKSoftware.Close();
+				oSoftwareRegistryKey.Close();
 			} 
 			catch (ArgumentNullException ex) {
-				m_oEventLog.WriteEntry("Argument null exception thrown while accessing the Registry: " + ex.Message, EventLogEntryType.Error);
+				oEventLog.WriteEntry("Argument null exception thrown while accessing the Registry: " + ex.Message, EventLogEntryType.Error);
 				return null;
 			} 
 			catch (ArgumentException ex) {
-				m_oEventLog.WriteEntry("Argument exception thrown while accessing the Registry: " + ex.Message, EventLogEntryType.Error);
+				oEventLog.WriteEntry("Argument exception thrown while accessing the Registry: " + ex.Message, EventLogEntryType.Error);
 				return null;
 			}
 			catch (IOException ex) {
-				m_oEventLog.WriteEntry("IO Exception thrown while accessing the Registry: " + ex.Message , EventLogEntryType.Error);
+				oEventLog.WriteEntry("IO Exception thrown while accessing the Registry: " + ex.Message , EventLogEntryType.Error);
 				return null;
 			}
 			catch (SecurityException ex) {
-				m_oEventLog.WriteEntry("Security exception thrown while accessing the Registry: " + ex.Message, EventLogEntryType.Error);
+				oEventLog.WriteEntry("Security exception thrown while accessing the Registry: " + ex.Message, EventLogEntryType.Error);
 				return null;
 			}
 
 
 			try {
-				sValue = RK.GetValue(sName).ToString();
+				sValue = oEmailQEngineRegistryKey.GetValue(sName).ToString();
 			} 
 			catch (Exception ex) {
-				m_oEventLog.WriteEntry(string.Format("The key {0}, may not exist.  Exception: {1}", sName, ex.Message), EventLogEntryType.Error);
-				RK.Close();
+				oEventLog.WriteEntry(string.Format("The key {0}, may not exist.  Exception: {1}", sName, ex.Message), EventLogEntryType.Error);
+				oEmailQEngineRegistryKey.Close();
 				return null;
 			}
 
-			RK.Close();
+			oEmailQEngineRegistryKey.Close();
 
 			return sValue;
 		}
 
 		public static void SetemailQRegKeyValue(string sName, string sValue) {
 
-			RegistryKey RK;
-			EventLog m_oEventLog = new EventLog();
+			RegistryKey oEmailQEngineRegistryKey;
+			EventLog oEventLog = new EventLog();
 
 			if (EventLog.SourceExists("emailQ") == false) {
 				EventLog.CreateEventSource("emailQ", "");
 			}
 
-			m_oEventLog.Source = "emailQ";
+			oEventLog.Source = "emailQ";
 
 			try {
 
-				RegistryKey RKSoftware = Registry.LocalMachine.OpenSubKey("Software", true);
+				RegistryKey oSoftwareRegistryKey = Registry.LocalMachine.OpenSubKey("Software", true);
 
-				if (RKSoftware == null) {
-					m_oEventLog.WriteEntry("Unable to open the registry Software key for 'emailQEngine'", EventLogEntryType.Error);
+				if (oSoftwareRegistryKey == null) {
+					oEventLog.WriteEntry("Unable to open the registry Software key for 'emailQEngine'", EventLogEntryType.Error);
 					return;
 				}
 
-				RK = RKSoftware.OpenSubKey("emailQ", true);
+				oEmailQEngineRegistryKey = oSoftwareRegistryKey.OpenSubKey("emailQ", true);
 
-				if (RK == null) {
-					RKSoftware.CreateSubKey("emailQ").Close();
-					RK = RKSoftware.OpenSubKey("emailQ", true);
-					if (RK == null) {
-						m_oEventLog.WriteEntry("Unable to open the registry emailQEngine for 'emailQEngine'", EventLogEntryType.Error);
-						RKSoftware.Close();
+				if (oEmailQEngineRegistryKey == null) {
+					oSoftwareRegistryKey.CreateSubKey("emailQ").Close();
+					oEmailQEngineRegistryKey = oSoftwareRegistryKey.OpenSubKey("emailQ", true);
+					if (oEmailQEngineRegistryKey == null) {
+						oEventLog.WriteEntry("Unable to open the registry emailQEngine for 'emailQEngine'", EventLogEntryType.Error);
+						oSoftwareRegistryKey.Close();
 						return;
 					}
 
 				}
-				RKSoftware.Close();
+				oSoftwareRegistryKey.Close();
 
 			}
 			catch (ArgumentNullException ex) {
-				m_oEventLog.WriteEntry("Argument null exception thrown while accessing the Registry: " + ex.Message, EventLogEntryType.Error);
+				oEventLog.WriteEntry("Argument null exception thrown while accessing the Registry: " + ex.Message, EventLogEntryType.Error);
 				return;
 			}
 			catch (ArgumentException ex) {
-				m_oEventLog.WriteEntry("Argument exception thrown while accessing the Registry: " + ex.Message, EventLogEntryType.Error);
+				oEventLog.WriteEntry("Argument exception thrown while accessing the Registry: " + ex.Message, EventLogEntryType.Error);
 				return;
 			}
 			catch (IOException ex) {
-				m_oEventLog.WriteEntry("IO Exception thrown while accessing the Registry: " + ex.Message, EventLogEntryType.Error);
+				oEventLog.WriteEntry("IO Exception thrown while accessing the Registry: " + ex.Message, EventLogEntryType.Error);
 				return;
 			}
 			catch (SecurityException ex) {
-				m_oEventLog.WriteEntry("Security exception thrown while accessing the Registry: " + ex.Message, EventLogEntryType.Error);
+				oEventLog.WriteEntry("Security exception thrown while accessing the Registry: " + ex.Message, EventLogEntryType.Error);
 				return;
 			}
 
 			try {
-				RK.SetValue(sName, sValue);
+				oEmailQEngineRegistryKey.SetValue(sName, sValue);
 			}
 			catch (Exception ex) {
-				m_oEventLog.WriteEntry("An unexpected error occurred while accessing the Registry: " + ex.Message, EventLogEntryType.Error);
+				oEventLog.WriteEntry("An unexpected error occurred while accessing the Registry: " + ex.Message, EventLogEntryType.Error);
 			}
-			RK.Close();
+			oEmailQEngineRegistryKey.Close();
 
 		}
 	}
