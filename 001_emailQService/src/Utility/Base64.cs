@@ -70,7 +70,7 @@ namespace Utility {
 			// Read Base64 bytes into counter
 			foreach (byte bytTemp in bytBase64) {
 				char charTemp = (char)bytTemp;
-				if (charTemp == (char)0) {
+				if (charTemp == 0) {
 					break;
 				}
 				counter++;
@@ -145,11 +145,9 @@ namespace Utility {
 			byte[] bytTran = msTransform.ToArray();
 			
 			// The code below will throw an exception if anything is wrong.
-			byte[] bytTest = System.Convert.FromBase64String(Source);
+			System.Convert.FromBase64String(Source);
 			
 			nLength = bytTran.Length;
-			
-			string sChar = System.Text.Encoding.ASCII.GetString(bytTran, 0, bytTran.Length);
 			
 			return bytTran;
 		}

@@ -239,9 +239,8 @@ namespace emailQService
                 else
                     m_oEventLog.WriteEntry(string.Format("{0}", sMessage), oType);
             }
-            catch (Exception oEx)
+            catch (Exception)
             {
-                string s = oEx.Message;
             }
         }
     }

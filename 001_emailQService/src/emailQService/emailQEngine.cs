@@ -441,7 +441,7 @@ namespace emailQService
 					// Matches every file that shares the queue id, for example
 					// SmtpDotNet.ABC.1.eml and SmtpDotNet.ABC.2.eml, so all files of one message
 					// move together.
-					string[] files = Directory.GetFiles(QueueDirectory, "SmtpDotNet." + ParseQueueId(sFilename) + ".*.eml");
+					string[] files = Directory.GetFiles(QueueDirectory, "SmtpDotNet." + qid + ".*.eml");
 
 					// Loop through files
 					foreach (string sOneFilename in files)

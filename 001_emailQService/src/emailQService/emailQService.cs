@@ -162,10 +162,9 @@ namespace emailQService
 
             }
 
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Failures while logging are ignored so they never break the caller.
-                string sIgnore = ex.Message;
             }
         }
 

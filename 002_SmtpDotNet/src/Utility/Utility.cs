@@ -164,9 +164,7 @@ namespace Utility {
 		public void WriteToLogFile(string sBuffer) {
 
 			if (((m_sLogFilename != null) && (m_oStreamWriter != null)) || InMemoryLog) {
-				DateTime dt;
-				dt = new DateTime();
-				dt = DateTime.Now;
+				DateTime dt = DateTime.Now;
 				sBuffer = string.Format("[{2}/{1}/{3} {4:d2}:{5:d2}:{6:d2}:{7}]{0}",
 					sBuffer,
 					dt.Day.ToString(),
@@ -257,7 +255,6 @@ namespace Utility {
 					CaptureErrorCollection();
 					throw new Exception ("CaptureError failed while trying to write error to log file");
 				} catch (Exception collectionEx) {
-					string msg = string.Format("CaptureError failed while trying to add error to collectionDetail: {0}", collectionEx.Message);
 					throw collectionEx;
 				}
 			}
@@ -279,7 +276,6 @@ namespace Utility {
 		public static void ShellExecute(string sApplication, string sParameters) {
 
 			System.Diagnostics.Process oDotNetProcess;
-			string stdoutput;
 
 						
             oDotNetProcess = new System.Diagnostics.Process();
@@ -295,7 +291,7 @@ namespace Utility {
 			oDotNetProcess.StartInfo.RedirectStandardOutput = true;
 
 			oDotNetProcess.Start();
-			stdoutput = oDotNetProcess.StandardOutput.ReadToEnd();
+			oDotNetProcess.StandardOutput.ReadToEnd();
 			
 						
 			oDotNetProcess.Close();

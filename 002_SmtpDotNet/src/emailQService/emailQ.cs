@@ -208,8 +208,7 @@ namespace emailQService {
 					m_oEventLog.WriteEntry(string.Format("{0}", sMessage), oType);
 				}
 			} 
-			catch (Exception ex) {
-				string sString = ex.Message;
+			catch (Exception) {
 			}
 		}
 
