@@ -119,9 +119,9 @@ namespace emailQService
         }
         protected void MoveUndeliverableFile(string sFilename)
         {
-            MoveQueueFile(QueueDirectory + "\\Undeliverable", sFilename, Path.GetFileName(sFilename));
+            MoveQueueFile(QueueDirectory + "\\" + m_sUndeliverableDirectory, sFilename, Path.GetFileName(sFilename));
             string sLogFile = string.Format("{0}\\{1}log.txt", Path.GetDirectoryName(sFilename), Path.GetFileNameWithoutExtension(sFilename));
-            MoveQueueFile(QueueDirectory + "\\Undeliverable", sLogFile, Path.GetFileName(sLogFile));
+            MoveQueueFile(QueueDirectory + "\\" + m_sUndeliverableDirectory, sLogFile, Path.GetFileName(sLogFile));
         }
         protected bool MoveQueueFile(string sDestinationDirectory, string sFilename, string sDestinationFilename)
         {
@@ -349,7 +349,7 @@ namespace emailQService
                 }
 
                 if (SendMessageToPickup(Filename, sPickupDirectory))
-                    MoveQueueFile(QueueDirectory + "\\Sent", Filename, Path.GetFileName(Filename));
+                    MoveQueueFile(QueueDirectory + "\\" + m_sSentDirectory, Filename, Path.GetFileName(Filename));
                 else
                     MoveUndeliverableFile(Filename);
             }
@@ -375,7 +375,7 @@ namespace emailQService
                     }
                     else
                     {
-                        MoveQueueFile(QueueDirectory + "\\Sent", Filename, Path.GetFileName(Filename));
+                        MoveQueueFile(QueueDirectory + "\\" + m_sSentDirectory, Filename, Path.GetFileName(Filename));
                     }
                 }
             }

@@ -176,13 +176,13 @@ namespace emailQService
 			if (!CheckOrCreateDirectory(QueueDirectory)) return false;
 
 			// Create a "scheduled" directory
-			CheckOrCreateDirectory(QueueDirectory + "\\Scheduled");
+			CheckOrCreateDirectory(QueueDirectory + "\\" + m_sScheduledDirectory);
 
 			// Create a "sent" directory
-			CheckOrCreateDirectory(QueueDirectory + "\\Sent");
+			CheckOrCreateDirectory(QueueDirectory + "\\" + m_sSentDirectory);
 
 			// Create a "undelivered" directory
-			CheckOrCreateDirectory(QueueDirectory + "\\Undeliverable");
+			CheckOrCreateDirectory(QueueDirectory + "\\" + m_sUndeliverableDirectory);
 
 			// Initialize the log file
 			m_oUtil = new Utility.Util();
@@ -395,7 +395,7 @@ namespace emailQService
 
 		private void AddFileToQueue(string sFilename)
 		{
-			string scheduledDirectory = QueueDirectory + "\\Scheduled";
+			string scheduledDirectory = QueueDirectory + "\\" + m_sScheduledDirectory;
 			string directory = Path.GetDirectoryName(sFilename);
 			DateTime dtCreationTime;
 			DateTime systemTime = DateTime.Now;

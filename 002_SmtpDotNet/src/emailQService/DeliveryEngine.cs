@@ -95,7 +95,7 @@ namespace emailQService {
 
 
 				if (SendMessageToPickup(Filename, sPickupDirectory)) {
-					MoveQueueFile(QueueDirectory + "\\Sent", Filename, Path.GetFileName(Filename));
+					MoveQueueFile(QueueDirectory + "\\" + m_sSentDirectory, Filename, Path.GetFileName(Filename));
 				} else {
 					MoveUndeliverableFile(Filename);
 				}
@@ -116,7 +116,7 @@ namespace emailQService {
 						File.Delete(Filename);
 					} catch (Exception) { }
 				} else {
-					MoveQueueFile(QueueDirectory + "\\Sent", Filename, Path.GetFileName(Filename));
+					MoveQueueFile(QueueDirectory + "\\" + m_sSentDirectory, Filename, Path.GetFileName(Filename));
 				}
 			} // end else
 
